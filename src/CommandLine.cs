@@ -1,0 +1,74 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.IO.Ports;
+using System.Security.Permissions;
+
+using System.Windows.Forms;
+using System.IO;
+
+
+
+namespace Emulator
+{
+    public static class CommandLine
+    {
+        internal static int Extract(string dir, string outfile)
+        {
+            StringBuilder sb = new StringBuilder();
+
+            sb.AppendLine("student number,Comment,PC name,MAC address");
+
+            foreach (string f in Directory.GetFiles(dir))
+            {
+                FileInfo tmp = new FileInfo(f);
+                // Takes the first eight characters of the file name as the student number; a name
+                // shorter than eight characters throws and aborts the whole run.
+                sb.Append(tmp.Name.Substring(0,8));
+
+                byte[] contents = File.ReadAllBytes(f);
+                // Saved work starts with a fixed 512 KiB image; anything shorter cannot hold the
+                // trailing fields.
+                if (contents.Length < 512 * 1024)
+                {
+                    sb.AppendLine(",invalid file size,,");
+                    continue;
+                }
+
+                // After the image come two length-prefixed encrypted strings, then a two-byte CRC
+                // over everything before it.
+                int pos = 512 * 1024;
+                int blackboardIdLen = BitConverter.ToInt32(contents, pos);
+                pos += 4;
+
+                string blackboardId = SavedState.Decrypt(contents, pos, blackboardIdLen);
+                pos += blackboardIdLen;
+
+                int commentLen = BitConverter.ToInt32(contents, pos);
+                pos += 4;
+                
+                string tmp2 = SavedState.Decrypt(contents, pos, commentLen);
+                pos += commentLen;
+
+                // The checksum covers bytes 0 to pos, the image plus both strings, so it must be
+                // computed after both lengths are consumed.
+                byte[] crc = Crc16.ComputeChecksum(contents, 0, pos);
+
+                if (crc[0] != contents[pos] || crc[1] != contents[pos + 1])
+                {
+                    sb.AppendLine(",CRC mismatch,,");
+                    continue;
+                }
+                else
+                {
+                    // Values are written unquoted, so a comma inside either string shifts the CSV
+                    // columns.
+                    sb.AppendLine(string.Format(",OK,{0},{1}", blackboardId, tmp2));
+                }
+            }
+
+            File.WriteAllText(outfile, sb.ToString());
+            return 0;
+        }
+    }
+}

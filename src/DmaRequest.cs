@@ -1,0 +1,7 @@
+namespace Emulator
+{
+    /// <summary>
+    /// Returns a bool whose meaning is set by the caller that invokes it.
+    /// </summary>
+    public delegate bool DmaRequest();
+}
