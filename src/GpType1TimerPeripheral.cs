@@ -383,8 +383,7 @@ namespace Emulator
         /// </summary>
         public override void Reset()
         {
-            // Reset leaves the System.Timers.Timer running, and it stops only at the next SetTimer
-            // call.
+            // base.Reset turns the clock off, which stops the System.Timers.Timer.
             base.Reset();
             cr1_ckd = 0;
             cr1_arpe = 0;
