@@ -48,11 +48,11 @@ namespace Emulator
         {
             uint alias = baseMemAddress + (((address - bitbandBaseAddress) >> 5));
             uint bit = ((address - bitbandBaseAddress) >> 2) & 7;
-            uint oldval = baseMem.MemReadByte(alias);
+            byte oldval = baseMem.MemReadByte(alias);
 
             // Read-modify-write of a single byte; only bit 0 of the value is stored. This is not
             // atomic against other writers of the same byte.
-            oldval = (uint)((oldval & ~(1 << (int)bit)) | ((val & 1) << (int)bit));
+            oldval = (byte)((oldval & ~(1 << (int)bit)) | ((val & 1) << (int)bit));
 
             baseMem.MemWrite(alias, oldval);
         }

@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Threading;
+using ELFSharp.ELF;
+using ELFSharp.ELF.Segments;
 
 namespace Emulator
 {
@@ -360,6 +362,7 @@ namespace Emulator
 
 		public void SetLR(uint value)
 		{
+			LR = value;
 		}
 
 		public uint GetSP()
@@ -369,6 +372,7 @@ namespace Emulator
 
 		public void SetSP(uint value)
 		{
+			SP = value;
 		}
 
 		public uint GetPC()
@@ -378,6 +382,7 @@ namespace Emulator
 
 		public void SetPC(uint value)
 		{
+			PC = value;
 		}
 
 		public uint GetxPSR()
@@ -387,6 +392,7 @@ namespace Emulator
 
 		public void SetxPSR(uint value)
 		{
+			PSR = value;
 		}
 
 		public uint GetPRIMASK()
@@ -396,6 +402,7 @@ namespace Emulator
 
 		public void SetPRIMASK(uint value)
 		{
+			PRIMASK = value;
 		}
 
 		public uint GetBASEPRI()
@@ -405,6 +412,7 @@ namespace Emulator
 
 		public void SetBASEPRI(uint value)
 		{
+			BASEPRI = value;
 		}
 
 		public uint GetFAULTMASK()
@@ -414,6 +422,7 @@ namespace Emulator
 
 		public void SetFAULTMASK(uint value)
 		{
+			FAULTMASK = value;
 		}
 
 		public uint GetCONTROL()
@@ -423,6 +432,7 @@ namespace Emulator
 
 		public void SetCONTROL(uint value)
 		{
+			CONTROL = value;
 		}
 
 		public uint GetMSP()
@@ -432,6 +442,7 @@ namespace Emulator
 
 		public void SetMSP(uint value)
 		{
+			SP = value;
 		}
 
 		public uint GetPSP()
@@ -441,6 +452,7 @@ namespace Emulator
 
 		public void SetPSP(uint value)
 		{
+			SP = value;
 		}
 
 		public double GetFpRegister(int regnum)
@@ -625,8 +637,21 @@ namespace Emulator
 			}
 		}
 
+		/// <summary>
+		/// Writes each loadable segment of the ELF file into flash at its physical address, then
+		/// resets the core.
+		/// </summary>
 		public void LoadElf(string fileName)
 		{
+			using (var elf = ELFReader.Load<uint>(fileName))
+			{
+				foreach (var segment in elf.Segments)
+				{
+					if (segment.Type == SegmentType.Load && segment.FileSize > 0)
+						flash.Write(segment.PhysicalAddress, segment.GetFileContents());
+				}
+			}
+			Reset();
 		}
 
 		public void Kill()
@@ -645,7 +670,7 @@ namespace Emulator
 				{
 					// Handled at the top of an iteration, so a Reset from another thread never
 					// lands in the middle of an instruction. The core comes out halted (run = 0),
-					// with SP from flash word 0 and PC from flash word 4.
+					// with SP from flash word 0 and PC from flash word 4 less its Thumb bit.
 					if (reset)
 					{
 						run = 0;
@@ -663,7 +688,7 @@ namespace Emulator
 							R[a] = 0;
 						LR = 0xffffffff;
 						SP = BitConverter.ToUInt32(programMem, 0);
-						PC = BitConverter.ToUInt32(programMem, 4);
+						PC = BitConverter.ToUInt32(programMem, 4) & 0xFFFFFFFE;
 						ISR_NUMBER = 0;
 						T = 1;
 						flagN = 0;
