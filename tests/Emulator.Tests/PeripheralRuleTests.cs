@@ -1,0 +1,101 @@
+using System;
+using System.IO.Ports;
+using Xunit;
+
+namespace Emulator.Tests
+{
+    /// <summary>
+    /// The rules of the memory map and the peripherals that the board's jobs rest on.
+    /// </summary>
+    public class PeripheralRuleTests
+    {
+        [Fact]
+        public void SubWordAccessesReachTheWholeRegister()
+        {
+            var cpu = new Stm32Cpu();
+            try
+            {
+                cpu.MemWrite(8u, 0x40023830);              // RCC_AHB1ENR: GPIOD
+                cpu.MemWrite(0x55000000u, 0x40020C00);     // GPIOD_MODER: PD12..PD15 outputs
+                cpu.MemWrite(0xF000u, 0x40020C14);         // GPIOD_ODR
+                cpu.MemWrite((ushort)0x1000, 0x40020C1A);  // upper half of BSRR: reset PD12
+                Assert.Equal(0xE000u, cpu.MemReadWord(0x40020C14));
+                Assert.Equal(0xE0, cpu.MemReadByte(0x40020C15));
+
+                cpu.MemWrite((byte)0x5F, 0xE000E405);      // NVIC_IPR1, byte 1: IRQ 5
+                cpu.MemWrite((byte)0x30, 0xE000E406);
+                Assert.Equal(0x00305000u, cpu.MemReadWord(0xE000E404));
+            }
+            finally
+            {
+                cpu.Kill();
+            }
+        }
+
+        [Fact]
+        public void FlashAnswersAtZeroAndErasesToFF()
+        {
+            var cpu = new Stm32Cpu();
+            try
+            {
+                cpu.FlashWrite(0x08000100, new byte[] { 1, 2, 3, 4 });
+                Assert.Equal(0x04030201u, cpu.MemReadWord(0x00000100));
+                cpu.FlashErase(0x08000100, 2);
+                Assert.Equal(0x0403FFFFu, cpu.MemReadWord(0x08000100));
+                Assert.Null(cpu.ReadMemoryBlock(0x08080000, 4));
+            }
+            finally
+            {
+                cpu.Kill();
+            }
+        }
+
+        [Fact]
+        public void UnmappedAddressesFailTheAccess()
+        {
+            var cpu = new Stm32Cpu();
+            try
+            {
+                Assert.Null(cpu.ReadMemoryBlock(0x40007800, 4));   // between peripherals
+                Assert.Null(cpu.ReadMemoryBlock(0x60000000, 4));   // an unused region
+                Assert.Null(cpu.ReadMemoryBlock(0xE000E500, 4));   // past the NVIC priorities
+                Assert.Throws<InvalidMemoryAccessException>(() => cpu.MemWrite(1u, 0x40007800));
+            }
+            finally
+            {
+                cpu.Kill();
+            }
+        }
+
+        [Fact]
+        public void SysTickCountsOnlyWhileTheCoreRuns()
+        {
+            using (var board = new TestBoard("systick"))
+            {
+                board.Run();
+                Assert.True(TestBoard.WaitFor(() => board.ReadWord(0x20000000) >= 2));
+                board.Cpu.Suspend();
+                Assert.True(TestBoard.WaitFor(() => !board.Cpu.IsRunning));
+                // COUNTFLAG clears when read, and no wrap sets it again.
+                board.Cpu.MemReadWord(0xE000E010);
+                System.Threading.Thread.Sleep(50);
+                Assert.Equal(0u, board.Cpu.MemReadWord(0xE000E010) & 0x10000);
+            }
+        }
+
+        [Fact]
+        public void UsartConfigsMatchWithinTheBaudTolerance()
+        {
+            var terminal = new UsartConfig { BaudRate = 115200, DataBits = 8, Parity = Parity.None, StopBits = 1 };
+            var near = terminal;
+            near.BaudRate = 16000000 / 139;
+            var far = terminal;
+            far.BaudRate = 9600;
+            var parity = terminal;
+            parity.Parity = Parity.Even;
+            Assert.True(terminal.Equals(near));
+            Assert.False(terminal.Equals(far));
+            Assert.False(terminal.Equals(parity));
+        }
+    }
+}
