@@ -10,7 +10,7 @@ namespace Emulator
 	/// <summary>
 	/// Runs the core on the BackgroundWorker thread in OnDoWork. Run, Step, Suspend, Reset and Kill
 	/// are called from other threads and only set the fields run, suspend, reset and shutdown,
-	/// which the loop reads between instructions.
+	/// which the loop reads between instructions; Reset then waits until the loop has taken it.
 	/// </summary>
 	public class Stm32Cpu : BackgroundWorker
 	{
@@ -502,6 +502,10 @@ namespace Emulator
 		public void Reset()
 		{
 			reset = true;
+			// The loop takes the reset at the top of its next pass and halts the core, so a Run or
+			// Step given before that would be lost: wait for it while the worker runs.
+			while (reset && IsBusy && !shutdown)
+				Thread.Sleep(1);
 			ReportStatus(true, "CPU reset");
 		}
 
