@@ -248,8 +248,9 @@ namespace Emulator
             var cmdName = packet.GetCommandParameters()[0];
             if (cmdName == "Cont?")
             {
-                // Only the c, s and t actions are advertised; the range-step action is not.
-                return "vCont;c;s;t"; //c signal sig ; s signal sig ; r start,end ; t
+                // gdb uses vCont only when both c and C are advertised, and stops a thread in
+                // non-stop mode only with t. The range-step action is not advertised.
+                return "vCont;c;C;s;S;t"; //c signal sig ; s signal sig ; r start,end ; t
             }
             else if (cmdName == "Cont")
             {
@@ -370,8 +371,8 @@ namespace Emulator
         delegate byte[] GetReg(Stm32Cpu cpu);
         delegate void SetReg(Stm32Cpu cpu, byte[] val);
         /// <summary>
-        /// Getter and setter for one register. Its place in RegInfos is the number SetRegister
-        /// takes and the order ReadRegisters emits.
+        /// Getter and setter for one register. Its place in RegInfos is the order ReadRegisters
+        /// emits; SetRegister maps gdb's register number to it.
         /// </summary>
         struct RegInfo
         {
@@ -691,9 +692,9 @@ namespace Emulator
         }
 
         /// <summary>
-        /// Expects "n=v", with n a hex index into RegInfos and v hex bytes in target order. Returns
-        /// E00 when '=' is missing, the digit count is odd, the index is out of range, or there are
-        /// too few bytes.
+        /// Expects "n=v", with n gdb's hex register number and v hex bytes in target order. Returns
+        /// E00 when '=' is missing, the digit count is odd, the number is not a register, or there
+        /// are too few bytes.
         /// </summary>
         string SetRegister(GdbPacket packet)
         {
@@ -701,6 +702,11 @@ namespace Emulator
             if (regval.Length < 2 || regval[1].Length % 2 != 0)
                 return "E00";
             int regnum = Convert.ToInt32(regval[0], 16);
+            // gdb numbers the registers as target.xml does: xpsr is 25, d0..d15 and fpscr follow,
+            // and PRIMASK is 93. RegInfos holds them without the gaps.
+            if ((regnum > 15 && regnum < 25) || (regnum > 42 && regnum < 93))
+                return "E00";
+            regnum -= regnum >= 93 ? 59 : regnum >= 25 ? 9 : 0;
             // The negative check matters because Convert.ToInt32("ffffffff", 16) gives -1 rather
             // than throwing.
             if (regnum < 0 || regnum >= RegInfos.Length)
