@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using Emulator.Devices;
 
 namespace Emulator
 {
@@ -10,26 +11,33 @@ namespace Emulator
     public class MainForm : Form
     {
         private Stm32Cpu cpu;
+        private GdbServer gdbServer;
 
         public MainForm()
         {
             Text = "STM32F4 Emulator";
             cpu = new Stm32Cpu();
+            gdbServer = new GdbServer(cpu);
         }
 
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
             cpu.RunWorkerAsync();
+            gdbServer.Start();
         }
 
         /// <summary>
-        /// Kills the CPU and its peripheral threads, so the process can end.
+        /// Stops the debugger server and kills the CPU and its peripheral threads, so the process
+        /// can end.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             if (disposing)
+            {
+                gdbServer.Stop();
                 cpu.Kill();
+            }
             base.Dispose(disposing);
         }
     }
