@@ -3411,14 +3411,15 @@ namespace Emulator
 							writebackAddress = 0;
 							writeback = false;
 							// Rn 15 together with the load bit is the literal form, and bit 23
-							// selects whether the 12-bit offset is added or subtracted.
+							// selects whether the 12-bit offset is added or subtracted. The base
+							// is Align(PC, 4), as for the 16-bit literal load.
 							if ((instruction & 0x001F0000) == 0x001F0000)
 							{
 								// literal
 								offset = instruction & 0xFFF;
 								if ((instruction & 0x00800000) == 0)
 									offset = (uint)(-(long)offset);
-								address = PC + offset;
+								address = (PC & 0xFFFFFFFC) + offset;
 							}
 							else if ((instruction & 0x00800000) == 0x00800000)
 							{

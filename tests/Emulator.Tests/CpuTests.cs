@@ -17,12 +17,8 @@ namespace Emulator.Tests
         [Fact]
         public void StartsFromTheResetVector()
         {
-            var image = new byte[0x80000];
-            BitConverter.GetBytes(0x20020000).CopyTo(image, 0);
-            BitConverter.GetBytes(0x08000009).CopyTo(image, 4);
             // movs r0, #42; mov.w r1, #0x20000000; str r0, [r1]; b .
-            ushort[] code = { 0x202a, 0xf04f, 0x5100, 0x6008, 0xe7fe };
-            Buffer.BlockCopy(code, 0, image, 8, code.Length * 2);
+            byte[] image = TestBoard.Image(0x202a, 0xf04f, 0x5100, 0x6008, 0xe7fe);
             using (var board = new TestBoard(cpu => cpu.SetProgramMemory(image)))
             {
                 board.Run();

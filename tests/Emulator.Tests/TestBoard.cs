@@ -3,6 +3,10 @@ using System.IO;
 using System.Threading;
 using Emulator;
 
+// Each board runs threads of its own and the timers' callbacks need the thread pool, so the tests
+// run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Emulator.Tests
 {
     /// <summary>
@@ -24,6 +28,18 @@ namespace Emulator.Tests
             Cpu.RunWorkerAsync();
             // The worker's first pass resets the core, which would stop a Run given before it.
             Assert(WaitFor(() => Cpu.GetSP() == 0x20020000), "the core did not reset");
+        }
+
+        /// <summary>
+        /// A flash image whose reset vector points at the code, placed at 0x08000008.
+        /// </summary>
+        public static byte[] Image(params ushort[] code)
+        {
+            var image = new byte[0x80000];
+            BitConverter.GetBytes(0x20020000).CopyTo(image, 0);
+            BitConverter.GetBytes(0x08000009).CopyTo(image, 4);
+            Buffer.BlockCopy(code, 0, image, 8, code.Length * 2);
+            return image;
         }
 
         public void Run()
