@@ -79,6 +79,14 @@ namespace Emulator.Tests
         }
 
         [Fact]
+        public void ContinueRightAfterAMonitorResetRuns()
+        {
+            Assert.StartsWith("$53544d33", Request("qRcmd,7265736574"));   // "reset"
+            Assert.Equal("$OK", Request("vCont;c"));
+            Assert.True(TestBoard.WaitFor(() => board.Cpu.GetGpRegister(4) > 0));
+        }
+
+        [Fact]
         public void InterruptByteSuspendsTheRunningCpu()
         {
             board.Run();
