@@ -72,8 +72,13 @@ namespace Emulator.Tests
                 throw new TimeoutException(message);
         }
 
+        /// <summary>
+        /// Resets the board first, which stops its SysTick and timers, so that their callbacks do
+        /// not load the thread pool for the tests that follow.
+        /// </summary>
         public void Dispose()
         {
+            Cpu.Reset();
             Cpu.Kill();
         }
     }

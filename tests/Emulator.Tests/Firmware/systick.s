@@ -1,4 +1,4 @@
-@ Runs SysTick every 1000 cycles of HCLK; its handler counts at 0x20000000.
+@ Runs SysTick every millisecond (16000 cycles of HCLK); its handler counts at 0x20000000.
     .syntax unified
     .thumb
     .section .vectors, "a"
@@ -10,7 +10,7 @@
     .thumb_func
 reset:
     ldr r0, =0xE000E010     @ SysTick
-    ldr r1, =999
+    ldr r1, =15999
     str r1, [r0, #4]        @ LOAD
     movs r1, #7             @ ENABLE, TICKINT, CLKSOURCE
     str r1, [r0]            @ CTRL
