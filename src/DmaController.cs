@@ -123,12 +123,14 @@ namespace Emulator
         }
 
         /// <summary>
-        /// A 1 written to a clear-flag bit clears that flag.
+        /// A 1 written to a clear-flag bit clears that flag. The stream's lock keeps the worker
+        /// from setting a flag at the same moment and losing it.
         /// </summary>
         private void ClearFlags(int first, uint val)
         {
             for (int i = 0; i < 4; i++)
-                streams[first + i].Flags &= ~(val >> flagOffsets[i]) & 0x3d;
+                lock (streams[first + i])
+                    streams[first + i].Flags &= ~(val >> flagOffsets[i]) & 0x3d;
         }
 
         /// <summary>
