@@ -1026,11 +1026,11 @@ namespace Emulator
 									{
 										// add register
 										result = (ulong)R[Rn] + (ulong)R[Rm];
-										signedResult = (long)R[Rn] + (long)R[Rm];
+										signedResult = (long)(int)R[Rn] + (long)(int)R[Rm];
 										R[Rd] = (uint)result;
 										if (!IsInItBlock)
 										{
-											bFlagV = (int)signedResult != (int)result;
+											bFlagV = signedResult != (int)signedResult;
 											// The carry is bit 32 of the 64-bit sum, e.g.
 											// 0xFFFFFFFF + 1 gives 0 with C 1.
 											flagC = (uint)(result >> 32 & 1);
@@ -1042,11 +1042,11 @@ namespace Emulator
 									{
 										// subtract register
 										result = (ulong)R[Rn] - (ulong)R[Rm];
-										signedResult = (long)R[Rn] - (long)R[Rm];
+										signedResult = (long)(int)R[Rn] - (long)(int)R[Rm];
 										R[Rd] = (uint)result;
 										if (!IsInItBlock)
 										{
-											bFlagV = (int)signedResult != (int)result;
+											bFlagV = signedResult != (int)signedResult;
 											// For a subtraction the carry is NOT borrow. The
 											// 64-bit difference has bit 32 set only when Rm > Rn,
 											// so 5 - 3 gives C 1 and 3 - 5 gives C 0.
@@ -1068,11 +1068,11 @@ namespace Emulator
 									{
 										// add immediate
 										result = (ulong)R[Rn] + (ulong)imm;
-										signedResult = (long)R[Rn] + (long)imm;
+										signedResult = (long)(int)R[Rn] + (long)(int)imm;
 										R[Rd] = (uint)result;
 										if (!IsInItBlock)
 										{
-											bFlagV = (int)signedResult != (int)result;
+											bFlagV = signedResult != (int)signedResult;
 											flagC = (uint)(result >> 32 & 1);
 											bFlagZ = R[Rd] == 0;
 											flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1082,11 +1082,11 @@ namespace Emulator
 									{
 										// subtract immediate
 										result = (ulong)R[Rn] - (ulong)imm;
-										signedResult = (long)R[Rn] - (long)imm;
+										signedResult = (long)(int)R[Rn] - (long)(int)imm;
 										R[Rd] = (uint)result;
 										if (!IsInItBlock)
 										{
-											bFlagV = (int)signedResult != (int)result;
+											bFlagV = signedResult != (int)signedResult;
 											flagC = (uint)((~(result >> 32)) & 1);
 											bFlagZ = R[Rd] == 0;
 											flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1116,8 +1116,8 @@ namespace Emulator
 								case 0x0800:
 									// cmp
 						            result = (ulong)R[Rd] - (ulong)imm;
-						            signedResult = (long)R[Rd] - (long)imm;
-						            bFlagV = (int)signedResult != (int)result;
+						            signedResult = (long)(int)R[Rd] - (long)(int)imm;
+						            bFlagV = signedResult != (int)signedResult;
 						            flagC = (uint)((~(result >> 32)) & 1);
 						            bFlagZ = ((result & 0xFFFFFFFF) == 0);
 						            flagN = (uint)(result & 0x80000000) >> 31;
@@ -1125,11 +1125,11 @@ namespace Emulator
 								case 0x1000:
 									// add
 								    result = (ulong)R[Rd] + (ulong)imm;
-								    signedResult = (long)R[Rd] + (long)imm;
+								    signedResult = (long)(int)R[Rd] + (long)(int)imm;
 									R[Rd] = (uint)result;
 									if (!IsInItBlock)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)(result >> 32 & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1138,11 +1138,11 @@ namespace Emulator
 								case 0x1800:
 									// sub
 								    result = (ulong)R[Rd] - (ulong)imm;
-								    signedResult = (long)R[Rd] - (long)imm;
+								    signedResult = (long)(int)R[Rd] - (long)(int)imm;
 									R[Rd] = (uint)result;
 									if (!IsInItBlock)
 									{
-									    bFlagV = (int)signedResult != (int)result;
+									    bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1212,12 +1212,12 @@ namespace Emulator
 								case 5:
 									// ADC reg
 									result = (ulong)R[Rd] + (ulong)R[Rm] + flagC;
-									signedResult = (long)R[Rd] + (long)R[Rm] + flagC;
+									signedResult = (long)(int)R[Rd] + (long)(int)R[Rm] + flagC;
 									R[Rd] = (uint)result;
 
 									if (!IsInItBlock)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)(result >> 32 & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1225,12 +1225,12 @@ namespace Emulator
 									break;
 								case 6:
 									// SBC reg
-									result = (ulong)R[Rd] - (ulong)R[Rm] - flagC;
-									signedResult = (long)R[Rd] - (long)R[Rm] - flagC;
+									result = (ulong)R[Rd] - (ulong)R[Rm] - (1 - flagC);
+									signedResult = (long)(int)R[Rd] - (long)(int)R[Rm] - (1 - flagC);
 									R[Rd] = (uint)result;
 									if (!IsInItBlock)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1253,12 +1253,12 @@ namespace Emulator
 									break;
 								case 9:
 									// RSB 
-									result = 0ul - R[Rd];
-									signedResult = 0L - R[Rd];
+									result = 0ul - R[Rm];
+									signedResult = 0L - (int)R[Rm];
 									R[Rd] = (uint)result;
 									if (!IsInItBlock)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1267,8 +1267,8 @@ namespace Emulator
 								case 10:
 									// CMP reg
 									result = (ulong)R[Rd] - (ulong)R[Rm];
-									signedResult = (long)R[Rd] - (long)R[Rm];
-									bFlagV = (int)signedResult != (int)result;
+									signedResult = (long)(int)R[Rd] - (long)(int)R[Rm];
+									bFlagV = signedResult != (int)signedResult;
 									flagC = (uint)((~(result >> 32)) & 1);
 									bFlagZ = ((result & 0xFFFFFFFF) == 0);
 									flagN = (uint)(result & 0x80000000) >> 31;
@@ -1276,8 +1276,8 @@ namespace Emulator
 								case 11:
 									// CMN
 									result = (ulong)R[Rd] + (ulong)R[Rm];
-									signedResult = (long)R[Rd] + (long)R[Rm];
-									bFlagV = (int)signedResult != (int)result;
+									signedResult = (long)(int)R[Rd] + (long)(int)R[Rm];
+									bFlagV = signedResult != (int)signedResult;
 									flagC = (uint)(result >> 32 & 1);
 									bFlagZ = ((result & 0xFFFFFFFF) == 0);
 									flagN = (uint)(result & 0x80000000) >> 31;
@@ -1338,22 +1338,14 @@ namespace Emulator
 									case 0:
 										// add
 										result = (ulong)R[c | Rd] + (ulong)R[Rm];
-										signedResult = (long)R[c | Rd] + (long)R[Rm];
+										// This form never sets flags.
 										R[c | Rd] = (uint)result;
-
-										if (!IsInItBlock)
-										{
-											bFlagV = (int)signedResult != (int)result;
-											flagC = (uint)(result >> 32 & 1);
-											bFlagZ = R[c | Rd] == 0;
-											flagN = (R[c | Rd] & 0x80000000) >> 31;
-										}
 										break;
 									case 1:
 										// cmp
 										result = (ulong)R[c | Rd] - (ulong)R[Rm];
-										signedResult = (long)R[c | Rd] - (long)R[Rm];
-										bFlagV = (int)signedResult != (int)result;
+										signedResult = (long)(int)R[c | Rd] - (long)(int)R[Rm];
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = ((result & 0xFFFFFFFF) == 0);
 										flagN = (uint)(result & 0x80000000) >> 31;
@@ -1858,7 +1850,7 @@ namespace Emulator
 										bFlagZ = R[Rd] == 0;
 									}
 								}
-								else if (op == 4)
+								else if (op == 4 && Rd != 15)
 								{
 									// EOR immediate
 									R[Rd] = R[Rn] ^ imm;
@@ -1878,8 +1870,8 @@ namespace Emulator
 								{
 									// CMN immediate
 									result = (ulong)R[Rn] + (ulong)imm;
-									signedResult = (long)R[Rn] + (long)imm;
-									bFlagV = (int)signedResult != (int)result;
+									signedResult = (long)(int)R[Rn] + (long)(int)imm;
+									bFlagV = signedResult != (int)signedResult;
 									flagC = (uint)(result >> 32 & 1);
 									bFlagZ = ((result & 0xFFFFFFFF) == 0);
 									flagN = (uint)(result & 0x80000000) >> 31;
@@ -1888,11 +1880,11 @@ namespace Emulator
 								{
 									// ADD immediate
 									result = (ulong)R[Rn] + (ulong)imm;
-									signedResult = (long)R[Rn] + (long)imm;
+									signedResult = (long)(int)R[Rn] + (long)(int)imm;
 									R[Rd] = (uint)result;
 									if (setFlags != 0)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)(result >> 32 & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1902,11 +1894,11 @@ namespace Emulator
 								{
 									// ADC immediate
 									result = (ulong)R[Rn] + (ulong)imm + flagC;
-									signedResult = (long)R[Rn] + (long)imm + flagC;
+									signedResult = (long)(int)R[Rn] + (long)(int)imm + flagC;
 									R[Rd] = (uint)result;
 									if (setFlags != 0)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)(result >> 32 & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1915,12 +1907,12 @@ namespace Emulator
 								else if (op == 11)
 								{
 									// SBC immediate
-									result = (ulong)R[Rn] - (ulong)imm - flagC;
-									signedResult = (long)R[Rn] - (long)imm - flagC;
+									result = (ulong)R[Rn] - (ulong)imm - (1 - flagC);
+									signedResult = (long)(int)R[Rn] - (long)(int)imm - (1 - flagC);
 									R[Rd] = (uint)result;
 									if (setFlags != 0)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1930,8 +1922,8 @@ namespace Emulator
 								{
 									// CMP immediate
 									result = (ulong)R[Rn] - (ulong)imm;
-									signedResult = (long)R[Rn] - (long)imm;
-									bFlagV = (int)signedResult != (int)result;
+									signedResult = (long)(int)R[Rn] - (long)(int)imm;
+									bFlagV = signedResult != (int)signedResult;
 									flagC = (uint)((~(result >> 32)) & 1);
 									bFlagZ = ((result & 0xFFFFFFFF) == 0);
 									flagN = (uint)(result & 0x80000000) >> 31;
@@ -1940,11 +1932,11 @@ namespace Emulator
 								{
 									// SUB immediate
 									result = (ulong)R[Rn] - (ulong)imm;
-									signedResult = (long)R[Rn] - (long)imm;
+									signedResult = (long)(int)R[Rn] - (long)(int)imm;
 									R[Rd] = (uint)result;
 									if (setFlags != 0)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -1954,11 +1946,11 @@ namespace Emulator
 								{
 									// RSB immediate
 									result = (ulong)imm - (ulong)R[Rn];
-									signedResult = (long)imm - (long)R[Rn];
+									signedResult = (long)(int)imm - (long)(int)R[Rn];
 									R[Rd] = (uint)result;
 									if (!IsInItBlock)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -2018,9 +2010,8 @@ namespace Emulator
 								{
 									// MOVT
 									R[Rd] = (R[Rd] & 0xFFFF) + (imm << 16);
-									throw new InvalidInstructionException();
 								}
-								if (op == 0 && op2 == 0)
+								else if (op == 0 && op2 == 0)
 								{
 									// MOV
 									R[Rd] = imm;
@@ -2206,8 +2197,8 @@ namespace Emulator
 									decodedShift = DecodeImmShift(type, (imm3 << 2) + imm2);
 									shifted = Shift(R[Rm], decodedShift.Item1, decodedShift.Item2, flagC);
 									result = (ulong)R[Rn] + (ulong)shifted;
-									signedResult = (long)R[Rn] + (long)shifted;
-									bFlagV = (int)signedResult != (int)result;
+									signedResult = (long)(int)R[Rn] + (long)(int)shifted;
+									bFlagV = signedResult != (int)signedResult;
 									flagC = (uint)(result >> 32 & 1);
 									bFlagZ = (result & 0xFFFFFFFF) == 0;
 									flagN = (uint)(result & 0x80000000) >> 31;
@@ -2218,7 +2209,7 @@ namespace Emulator
 									decodedShift = DecodeImmShift(type, (imm3 << 2) + imm2);
 									shifted = Shift(R[Rm], decodedShift.Item1, decodedShift.Item2, flagC);
 									result = (ulong)R[Rn] + (ulong)shifted;
-									signedResult = (long)R[Rn] + (long)shifted;
+									signedResult = (long)(int)R[Rn] + (long)(int)shifted;
 									if (Rd == 15)
 									{
 										R[Rd] = (uint)result;
@@ -2228,7 +2219,7 @@ namespace Emulator
 										R[Rd] = (uint)result;
 										if (setFlags != 0)
 										{
-											bFlagV = (int)signedResult != (int)result;
+											bFlagV = signedResult != (int)signedResult;
 											flagC = (uint)(result >> 32 & 1);
 											bFlagZ = R[Rd] == 0;
 											flagN = (R[Rd] & 0x80000000) >> 31;
@@ -2468,11 +2459,11 @@ namespace Emulator
 									decodedShift = DecodeImmShift(type, (imm3 << 2) + imm2);
 									shifted = Shift(R[Rm], decodedShift.Item1, decodedShift.Item2, flagC);
 									result = (ulong)R[Rn] + (ulong)shifted + flagC;
-									signedResult = (long)R[Rn] + (long)shifted + flagC;
+									signedResult = (long)(int)R[Rn] + (long)(int)shifted + flagC;
 									R[Rd] = (uint)result;
 									if (setFlags != 0)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)(result >> 32 & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -2484,11 +2475,11 @@ namespace Emulator
 									decodedShift = DecodeImmShift(type, (imm3 << 2) + imm2);
 									shifted = Shift(R[Rm], decodedShift.Item1, decodedShift.Item2, flagC);
 									result = R[Rn] + ~(ulong)shifted + flagC;
-									signedResult = R[Rn] + ~(long)shifted + flagC;
+									signedResult = (int)R[Rn] + ~(long)(int)shifted + flagC;
 									R[Rd] = (uint)result;
 									if (setFlags != 0)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -2500,8 +2491,8 @@ namespace Emulator
 									decodedShift = DecodeImmShift(type, (imm3 << 2) + imm2);
 									shifted = Shift(R[Rm], decodedShift.Item1, decodedShift.Item2, flagC);
 									result = (ulong)R[Rn] - (ulong)shifted;
-									signedResult = (long)R[Rn] - (long)shifted;
-									bFlagV = (int)signedResult != (int)result;
+									signedResult = (long)(int)R[Rn] - (long)(int)shifted;
+									bFlagV = signedResult != (int)signedResult;
 									flagC = (uint)((~(result >> 32)) & 1);
 									bFlagZ = (result & 0xFFFFFFFF) == 0;
 									flagN = (uint)(result & 0x80000000) >> 31;
@@ -2512,11 +2503,11 @@ namespace Emulator
 									decodedShift = DecodeImmShift(type, (imm3 << 2) + imm2);
 									shifted = Shift(R[Rm], decodedShift.Item1, decodedShift.Item2, flagC);
 									result = (ulong)R[Rn] - (ulong)shifted;
-									signedResult = (long)R[Rn] - (long)shifted;
+									signedResult = (long)(int)R[Rn] - (long)(int)shifted;
 									R[Rd] = (uint)result;
 									if (setFlags != 0)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)((~(result >> 32)) & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
@@ -2530,11 +2521,11 @@ namespace Emulator
 									// ~Rn + shifted + 1 equals shifted - Rn, so the carry out of
 									// this sum is NOT borrow.
 									result = (ulong)~R[Rn] + (ulong)shifted + 1;
-									signedResult = (long)~R[Rn] + (long)shifted + 1;
+									signedResult = (long)~(int)R[Rn] + (long)(int)shifted + 1;
 									R[Rd] = (uint)result;
 									if (setFlags != 0)
 									{
-										bFlagV = (int)signedResult != (int)result;
+										bFlagV = signedResult != (int)signedResult;
 										flagC = (uint)(result >> 32 & 1);
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace Emulator.Tests
@@ -18,6 +19,37 @@ namespace Emulator.Tests
                 board.Run();
                 Assert.True(TestBoard.WaitFor(() => board.ReadWord(0x20000000) == 0x12345678));
             }
+        }
+
+        /// <summary>
+        /// Runs code that stores its results from 0x20000004 on and then 1 at 0x20000000, and
+        /// returns the results.
+        /// </summary>
+        static uint[] Results(int count, params ushort[] code)
+        {
+            using (var board = new TestBoard(cpu => cpu.SetProgramMemory(TestBoard.Image(code))))
+            {
+                board.Run();
+                Assert.True(TestBoard.WaitFor(() => board.ReadWord(0x20000000) == 1));
+                return Enumerable.Range(1, count).Select(i => board.ReadWord(0x20000000 + (uint)i * 4)).ToArray();
+            }
+        }
+
+        [Fact]
+        public void ArithmeticSetsTheFlagsThatBranchesTest()
+        {
+            // mov.w r7, #0x20000000; mvn r0, #0x80000000; movs r1, #0; subs r1, #1; movs r2, #0;
+            // cmp r0, r1 (0x7fffffff - -1 overflows); ble 1f; movs r2, #1; 1: str r2, [r7, #4];
+            // movs r3, #10; movs r4, #3; cmp r3, r3 (C 1); sbcs r3, r4; sbc.w r6, r4, #1;
+            // str r3, [r7, #8]; str r6, [r7, #12]; negs r5, r4; str r5, [r7, #16];
+            // movs r2, #0; cmp r3, r3 (Z 1); add r8, r4; bne 2f; movs r2, #1; 2: str r2, [r7, #20];
+            // movs r2, #0; teq r4, #3; bne 3f; movs r2, #1; 3: str r2, [r7, #24];
+            // movw r0, #0x5678; movt r0, #0x1234; str r0, [r7, #28]; movs r0, #1; str r0, [r7]; b .
+            var results = Results(7, 0xf04f, 0x5700, 0xf06f, 0x4000, 0x2100, 0x3901, 0x2200, 0x4288, 0xdd00, 0x2201,
+                0x607a, 0x230a, 0x2403, 0x429b, 0x41a3, 0xf164, 0x0601, 0x60bb, 0x60fe, 0x4265, 0x613d,
+                0x2200, 0x429b, 0x44a0, 0xd100, 0x2201, 0x617a, 0x2200, 0xf094, 0x0f03, 0xd100, 0x2201,
+                0x61ba, 0xf245, 0x6078, 0xf2c1, 0x2034, 0x61f8, 0x2001, 0x6038, 0xe7fe);
+            Assert.Equal(new uint[] { 1, 7, 2, 0xFFFFFFFD, 1, 1, 0x12345678 }, results);
         }
     }
 }
