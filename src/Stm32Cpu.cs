@@ -988,23 +988,23 @@ namespace Emulator
 								        }
 								        break;
 								    case 0x800:
-								        // LSR
-								        c = R[Rm];
-								        R[Rd] = R[Rm] >> (int)imm5;
+								        // LSR; imm5 0 shifts by 32
+								        shiftOut = Shift_C(R[Rm], SRType.SRType_LSR, imm5 == 0 ? 32u : imm5, flagC);
+								        R[Rd] = shiftOut.Item1;
 								        if (!IsInItBlock)
 								        {
-								            flagC = (c >> (int)imm5 - 1) & 1;
+								            flagC = shiftOut.Item2;
 								            bFlagZ = R[Rd] == 0;
 								            flagN = (R[Rd] & 0x80000000) >> 31;
 								        }
 								        break;
 								    case 0x1000:
-								        // ASR
-								        c = R[Rm];
-								        R[Rd] = (uint)((int)R[Rm] >> (int)imm5);
+								        // ASR; imm5 0 shifts by 32
+								        shiftOut = Shift_C(R[Rm], SRType.SRType_ASR, imm5 == 0 ? 32u : imm5, flagC);
+								        R[Rd] = shiftOut.Item1;
 								        if (!IsInItBlock)
 								        {
-								            flagC = (c >> (int)imm5 - 1) & 1;
+								            flagC = shiftOut.Item2;
 								            bFlagZ = R[Rd] == 0;
 								            flagN = (R[Rd] & 0x80000000) >> 31;
 								        }
@@ -1178,33 +1178,33 @@ namespace Emulator
 									break;
 								case 2:
 									// LSL reg
-									c = R[Rd];
-									R[Rd] = R[Rd] << (int)R[Rm];
+									shiftOut = Shift_C(R[Rd], SRType.SRType_LSL, R[Rm] & 0xFF, flagC);
+									R[Rd] = shiftOut.Item1;
 									if (!IsInItBlock)
 									{
-										flagC = (c << (int)R[Rm] - 1) >> 31;
+										flagC = shiftOut.Item2;
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
 									}
 									break;
 								case 3:
 									// LSR reg
-									c = R[Rd];
-									R[Rd] = R[Rd] >> (int)R[Rm];
+									shiftOut = Shift_C(R[Rd], SRType.SRType_LSR, R[Rm] & 0xFF, flagC);
+									R[Rd] = shiftOut.Item1;
 									if (!IsInItBlock)
 									{
-										flagC = (c >> (int)R[Rm] - 1) & 1;
+										flagC = shiftOut.Item2;
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
 									}
 									break;
 								case 4:
 									// ASR reg
-									c = R[Rd];
-									R[Rd] = (uint)((int)R[Rd] >> (int)R[Rm]);
+									shiftOut = Shift_C(R[Rd], SRType.SRType_ASR, R[Rm] & 0xFF, flagC);
+									R[Rd] = shiftOut.Item1;
 									if (!IsInItBlock)
 									{
-										flagC = (c >> (int)R[Rm] - 1) & 1;
+										flagC = shiftOut.Item2;
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
 									}
@@ -1238,10 +1238,11 @@ namespace Emulator
 									break;
 								case 7:
 									// ROR reg
-									R[Rd] = (R[Rd] >> (int)R[Rm]) | (R[Rd] << (32 - (int)R[Rm]));
+									shiftOut = Shift_C(R[Rd], SRType.SRType_ROR, R[Rm] & 0xFF, flagC);
+									R[Rd] = shiftOut.Item1;
 									if (!IsInItBlock)
 									{
-										flagC = (R[Rd] & 0x80000000) >> 31;
+										flagC = shiftOut.Item2;
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
 									}
@@ -2302,12 +2303,12 @@ namespace Emulator
 									}
 									else if (type == 1)
 									{
-										// LSR immediate
-										c = R[Rm];
-										R[Rd] = R[Rm] >> (int)imm5;
+										// LSR immediate; imm5 0 shifts by 32
+										shiftOut = Shift_C(R[Rm], SRType.SRType_LSR, imm5 == 0 ? 32u : imm5, flagC);
+										R[Rd] = shiftOut.Item1;
 										if (setFlags != 0)
 										{
-											flagC = (c >> (int)imm5 - 1) & 1;
+											flagC = shiftOut.Item2;
 											bFlagZ = R[Rd] == 0;
 											flagN = (R[Rd] & 0x80000000) >> 31;
 										}
@@ -2545,11 +2546,11 @@ namespace Emulator
 								if (type == 0 && op == 0)
 								{
 									// LSL register
-									c = R[Rn];
-									R[Rd] = R[Rn] << (int)R[Rm];
+									shiftOut = Shift_C(R[Rn], SRType.SRType_LSL, R[Rm] & 0xFF, flagC);
+									R[Rd] = shiftOut.Item1;
 									if (setFlags != 0)
 									{
-										flagC = (c << (int)R[Rm] - 1) >> 31;
+										flagC = shiftOut.Item2;
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
 									}
@@ -2557,11 +2558,11 @@ namespace Emulator
 								else if (type == 1 && op == 0)
 								{
 									// LSR register
-									c = R[Rn];
-									R[Rd] = R[Rn] >> (int)R[Rm];
+									shiftOut = Shift_C(R[Rn], SRType.SRType_LSR, R[Rm] & 0xFF, flagC);
+									R[Rd] = shiftOut.Item1;
 									if (setFlags != 0)
 									{
-										flagC = (c >> (int)R[Rm] - 1) & 1;
+										flagC = shiftOut.Item2;
 										bFlagZ = R[Rd] == 0;
 										flagN = (R[Rd] & 0x80000000) >> 31;
 									}
@@ -3942,13 +3943,16 @@ namespace Emulator
 		}
 
 		/// <summary>
-		/// LSR and ASR amounts must be non-zero here because LSR_C and ASR_C throw on 0;
-		/// DecodeImmShift never produces that. An LSL of 0 passes the value and the carry through.
+		/// An amount of 0, which a register shift may give, passes the value and the carry
+		/// through. Register amounts reach 255: past 32 LSL, LSR and ASR give what 33 gives, and
+		/// ROR rotates by the amount modulo 32.
 		/// </summary>
 		private Tuple<uint, uint> Shift_C(uint value, SRType type, uint amount, uint carry_in)
 		{
 			uint result, carry_out;
 			Tuple<uint, uint> shifted;
+			if (amount == 0)
+				return new Tuple<uint, uint>(value, carry_in);
 			switch (type)
 			{
 				case SRType.SRType_None:
@@ -3963,23 +3967,23 @@ namespace Emulator
 					}
 					else
 					{
-						shifted = LSL_C(value, amount);
+						shifted = LSL_C(value, Math.Min(amount, 33u));
 						result = shifted.Item1;
 						carry_out = shifted.Item2;
 					}
 					break;
 				case SRType.SRType_LSR:
-					shifted = LSR_C(value, amount);
+					shifted = LSR_C(value, Math.Min(amount, 33u));
 					result = shifted.Item1;
 					carry_out = shifted.Item2;
 					break;
 				case SRType.SRType_ASR:
-					shifted = ASR_C(value, amount);
+					shifted = ASR_C(value, Math.Min(amount, 33u));
 					result = shifted.Item1;
 					carry_out = shifted.Item2;
 					break;
 				case SRType.SRType_ROR:
-					shifted = ROR_C(value, amount);
+					shifted = ROR_C(value, amount % 32);
 					result = shifted.Item1;
 					carry_out = shifted.Item2;
 					break;

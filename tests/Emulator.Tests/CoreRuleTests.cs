@@ -51,5 +51,21 @@ namespace Emulator.Tests
                 0x61ba, 0xf245, 0x6078, 0xf2c1, 0x2034, 0x61f8, 0x2001, 0x6038, 0xe7fe);
             Assert.Equal(new uint[] { 1, 7, 2, 0xFFFFFFFD, 1, 1, 0x12345678 }, results);
         }
+
+        [Fact]
+        public void ShiftsByZeroThirtyTwoAndMore()
+        {
+            // mov.w r7, #0x20000000; mov.w r0, #0x80000000; movs r2, #0; lsrs r1, r0, #32;
+            // adcs r2, r2; str r1, [r7, #4]; str r2, [r7, #8]; asrs r1, r0, #32; str r1, [r7, #12];
+            // movs r1, #1; movs r3, #32; movs r2, #0; lsls r1, r3; adcs r2, r2; str r1, [r7, #16];
+            // str r2, [r7, #20]; movs r3, #0; movs r2, #0; lsrs r0, r3 (C 0 stays); adcs r2, r2;
+            // str r0, [r7, #24]; str r2, [r7, #28]; movs r3, #40; asrs r0, r3; str r0, [r7, #32];
+            // movs r3, #0; asr.w r0, r0, r3; str r0, [r7, #36]; movs r0, #1; str r0, [r7]; b .
+            var results = Results(9, 0xf04f, 0x5700, 0xf04f, 0x4000, 0x2200, 0x0801, 0x4152, 0x6079, 0x60ba, 0x1001,
+                0x60f9, 0x2101, 0x2320, 0x2200, 0x4099, 0x4152, 0x6139, 0x617a, 0x2300, 0x2200, 0x40d8,
+                0x4152, 0x61b8, 0x61fa, 0x2328, 0x4118, 0x6238, 0x2300, 0xfa40, 0xf003, 0x6278, 0x2001,
+                0x6038, 0xe7fe);
+            Assert.Equal(new uint[] { 0, 1, 0xFFFFFFFF, 0, 1, 0x80000000, 0, 0xFFFFFFFF, 0xFFFFFFFF }, results);
+        }
     }
 }
