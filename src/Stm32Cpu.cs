@@ -1682,16 +1682,16 @@ namespace Emulator
 						{
 							Rn = (instruction & 0x700) >> 8;
 							regSelect = instruction & 0xFF;
-							// Writeback happens only when the base register is not in the list,
-							// and these loops never transfer the base register itself.
-							writeback = (regSelect >> (int)Rn & 1) == 0;
+							// STMIA always writes back; LDMIA only when the base register is not
+							// in the list, as it then loads the base register.
+							writeback = (instruction & 0x800) == 0 || (regSelect >> (int)Rn & 1) == 0;
 							address = R[Rn];
 							if ((instruction & 0x800) != 0)
 							{
 								// LDMIA
 								for (int j = 0; j < 8; j++)
 								{
-									if (j != Rn && (regSelect & 0x1) == 1)
+									if ((regSelect & 0x1) == 1)
 									{
 										R[j] = MemReadWord(address);
 										address += 4;
@@ -1703,7 +1703,7 @@ namespace Emulator
 							{ // STMIA
 								for (int j = 0; j < 8; ++j)
 								{
-									if (j != Rn && (regSelect & 0x1) == 1)
+									if ((regSelect & 0x1) == 1)
 									{
 										MemWrite(R[j], address);
 										address += 4;

@@ -67,5 +67,17 @@ namespace Emulator.Tests
                 0x6038, 0xe7fe);
             Assert.Equal(new uint[] { 0, 1, 0xFFFFFFFF, 0, 1, 0x80000000, 0, 0xFFFFFFFF, 0xFFFFFFFF }, results);
         }
+
+        [Fact]
+        public void LoadAndStoreMultipleTransferTheBaseRegister()
+        {
+            // mov.w r7, #0x20000000; add.w r0, r7, #64; movs r1, #0x11; movs r2, #0x22;
+            // str r1, [r0]; str r2, [r0, #4]; mov r3, r0; ldmia r3, {r2, r3}; str r2, [r7, #4];
+            // str r3, [r7, #8]; mov r4, r0; movs r5, #0x55; stmia r4!, {r4, r5}; str r4, [r7, #12];
+            // ldr r6, [r0]; str r6, [r7, #16]; movs r0, #1; str r0, [r7]; b .
+            var results = Results(4, 0xf04f, 0x5700, 0xf107, 0x0040, 0x2111, 0x2222, 0x6001, 0x6042, 0x4603, 0xcb0c,
+                0x607a, 0x60bb, 0x4604, 0x2555, 0xc430, 0x60fc, 0x6806, 0x613e, 0x2001, 0x6038, 0xe7fe);
+            Assert.Equal(new uint[] { 0x11, 0x22, 0x20000048, 0x20000040 }, results);
+        }
     }
 }
