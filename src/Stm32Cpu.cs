@@ -2600,14 +2600,14 @@ namespace Emulator
                                 #region Extend and extend with add
 								op = (instruction & 0x00700000) >> 20;
 								Rd = (instruction & 0xF00) >> 8;
-								rotation = (instruction & 0x30) >> 4;
+								rotation = (instruction & 0x30) >> 1;
 								if (op == 4 && Rn != 15)
 								{
 									// SXTAB
 									temp = (R[Rm] >> (int)rotation) | (R[Rm] << 32 - (int)rotation);
 									R[Rd] = temp & 0xFF;
-									if ((R[Rd] & 0x10) == 1)
-										R[Rd] = 0xFF | R[Rd];
+									if ((R[Rd] & 0x80) != 0)
+										R[Rd] = 0xFFFFFF00 | R[Rd];
 									R[Rd] = R[Rn] + R[Rd];
 								}
 								else if (op == 2 && Rn != 15)
@@ -2615,10 +2615,10 @@ namespace Emulator
 									// SXTAB16
 									temp = (R[Rm] >> (int)rotation) | (R[Rm] << 32 - (int)rotation);
 									R[Rd] = temp & 0x00FF00FF;
-									if ((R[Rd] & 0x10) == 1)
-										R[Rd] = 0xFF | R[Rd];
-									if ((R[Rd] & 0x100000) == 1)
-										R[Rd] = 0xFF0000 | R[Rd];
+									if ((R[Rd] & 0x80) != 0)
+										R[Rd] = 0xFF00 | R[Rd];
+									if ((R[Rd] & 0x800000) != 0)
+										R[Rd] = 0xFF000000 | R[Rd];
 									R[Rd] = R[Rn] + R[Rd];
 								}
 								else if (op == 0 && Rn != 15)
@@ -2626,7 +2626,7 @@ namespace Emulator
 									// SXTAH
 									temp = (R[Rm] >> (int)rotation) | (R[Rm] << 32 - (int)rotation);
 									R[Rd] = temp & 0xFFFF;
-									if ((R[Rd] & 0x1000) == 1)
+									if ((R[Rd] & 0x8000) != 0)
 										R[Rd] = 0xFFFF0000 | R[Rd];
 									R[Rd] = R[Rn] + R[Rd];
 								}
@@ -2635,7 +2635,7 @@ namespace Emulator
 									// SXTB
 									temp = (R[Rm] >> (int)rotation) | (R[Rm] << 32 - (int)rotation);
 									R[Rd] = temp & 0xFF;
-									if ((R[Rd] & 0x10) == 1)
+									if ((R[Rd] & 0x80) != 0)
 										R[Rd] = 0xFFFFFF00 | R[Rd];
 								}
 								else if (op == 2 && Rn == 15)
@@ -2643,9 +2643,9 @@ namespace Emulator
 									// SXTB16
 									temp = (R[Rm] >> (int)rotation) | (R[Rm] << 32 - (int)rotation);
 									R[Rd] = temp & 0x00FF00FF;
-									if ((R[Rd] & 0x10) == 1)
+									if ((R[Rd] & 0x80) != 0)
 										R[Rd] = 0xFF00 | R[Rd];
-									if ((R[Rd] & 0x100000) == 1)
+									if ((R[Rd] & 0x800000) != 0)
 										R[Rd] = 0xFF000000 | R[Rd];
 								}
 								else if (op == 0 && Rn == 15)
@@ -2653,7 +2653,7 @@ namespace Emulator
 									// SXTH
 									temp = (R[Rm] >> (int)rotation) | (R[Rm] << 32 - (int)rotation);
 									R[Rd] = temp & 0xFFFF;
-									if ((R[Rd] & 0x1000) == 1)
+									if ((R[Rd] & 0x8000) != 0)
 										R[Rd] = 0xFFFF0000 | R[Rd];
 								}
 								else if (op == 5 && Rn != 15)
@@ -3083,7 +3083,7 @@ namespace Emulator
 								{
 									// REVSH
 									temp = R[Rm] & 0xFF;
-									if ((R[Rm] & 0x80) == 1)
+									if ((R[Rm] & 0x80) != 0)
 										temp |= 0xFFFF00;
 									temp = temp << 8 | (R[Rm] & 0xFF00) >> 8;
 									R[Rd] = temp;

@@ -79,5 +79,18 @@ namespace Emulator.Tests
                 0x607a, 0x60bb, 0x4604, 0x2555, 0xc430, 0x60fc, 0x6806, 0x613e, 0x2001, 0x6038, 0xe7fe);
             Assert.Equal(new uint[] { 0x11, 0x22, 0x20000048, 0x20000040 }, results);
         }
+
+        [Fact]
+        public void ExtendsSignExtendAndRotateByBytes()
+        {
+            // mov.w r7, #0x20000000; movw r0, #0x8080; sxtb.w r1, r0; str r1, [r7, #4];
+            // sxth.w r1, r0; str r1, [r7, #8]; movs r2, #1; sxtab r1, r2, r0; str r1, [r7, #12];
+            // revsh.w r1, r0; str r1, [r7, #16]; movw r0, #0x1234; uxtb.w r1, r0, ror #8;
+            // str r1, [r7, #20]; movs r0, #1; str r0, [r7]; b .
+            var results = Results(5, 0xf04f, 0x5700, 0xf248, 0x0080, 0xfa4f, 0xf180, 0x6079, 0xfa0f, 0xf180, 0x60b9,
+                0x2201, 0xfa42, 0xf180, 0x60f9, 0xfa90, 0xf1b0, 0x6139, 0xf241, 0x2034, 0xfa5f, 0xf190,
+                0x6179, 0x2001, 0x6038, 0xe7fe);
+            Assert.Equal(new uint[] { 0xFFFFFF80, 0xFFFF8080, 0xFFFFFF81, 0xFFFF8080, 0x12 }, results);
+        }
     }
 }
