@@ -3322,7 +3322,7 @@ namespace Emulator
 								else if (op == 4 && op2 == 0)
 								{
 									// SMLAL
-									signedResult = (long)(int)R[Rn] * (long)(int)R[Rm] + (int)(R[RdHi] | R[RdLo]);
+									signedResult = (long)(int)R[Rn] * (long)(int)R[Rm] + (long)((ulong)R[RdHi] << 32 | R[RdLo]);
 									R[RdLo] = (uint)signedResult;
 									R[RdHi] = (uint)((ulong)signedResult >> 32);
 								}
@@ -3337,7 +3337,7 @@ namespace Emulator
 										u0 = R[Rn] >> 16;
 									if (mHigh)
 										u1 = R[Rm] >> 16;
-									signedResult = (long)(int)u0 * (long)(int)u1 + (int)(R[RdHi] | R[RdLo]);
+									signedResult = (long)(int)u0 * (long)(int)u1 + (long)((ulong)R[RdHi] << 32 | R[RdLo]);
 									R[RdLo] = (uint)signedResult;
 									R[RdHi] = (uint)((ulong)signedResult >> 32);
 								}
@@ -3350,7 +3350,7 @@ namespace Emulator
 										u1 = R[Rm] >> 16 | R[Rm] << 16;
 									signedResult = (long)(int)(R[Rn] & 0xFFFF) * (long)(int)(u1 & 0xFFFF) & 0xFFFF;
 									signedResult += (long)(int)(R[Rn] >> 16) * (long)(int)(u1 >> 16) & 0xFFFF;
-									signedResult += (int)(R[RdHi] | R[RdLo]);
+									signedResult += (long)((ulong)R[RdHi] << 32 | R[RdLo]);
 									R[RdLo] = (uint)signedResult;
 									R[RdHi] = (uint)((ulong)signedResult >> 32);
 								}
@@ -3363,21 +3363,21 @@ namespace Emulator
 										u1 = R[Rm] >> 16 | R[Rm] << 16;
 									signedResult = (long)(int)(R[Rn] & 0xFFFF) * (long)(int)(u1 & 0xFFFF) & 0xFFFF;
 									signedResult -= (long)(int)(R[Rn] >> 16) * (long)(int)(u1 >> 16) & 0xFFFF;
-									signedResult += (int)(R[RdHi] | R[RdLo]);
+									signedResult += (long)((ulong)R[RdHi] << 32 | R[RdLo]);
 									R[RdLo] = (uint)signedResult;
 									R[RdHi] = (uint)((ulong)signedResult >> 32);
 								}
 								else if (op == 6 && op2 == 6)
 								{
 									// UMAAL
-									result = (ulong)R[Rn] * (ulong)R[Rm] + (R[RdHi] | R[RdLo]);
+									result = (ulong)R[Rn] * (ulong)R[Rm] + R[RdHi] + R[RdLo];
 									R[RdLo] = (uint)result;
 									R[RdHi] = (uint)(result >> 32);
 								}
 								else if (op == 6 && op2 == 0)
 								{
 									// UMLAL
-									result = (ulong)R[Rn] * (ulong)R[Rm] + R[RdHi] + R[RdLo];
+									result = (ulong)R[Rn] * (ulong)R[Rm] + ((ulong)R[RdHi] << 32 | R[RdLo]);
 									R[RdLo] = (uint)result;
 									R[RdHi] = (uint)(result >> 32);
 								}

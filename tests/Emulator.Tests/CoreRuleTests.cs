@@ -92,5 +92,17 @@ namespace Emulator.Tests
                 0x6179, 0x2001, 0x6038, 0xe7fe);
             Assert.Equal(new uint[] { 0xFFFFFF80, 0xFFFF8080, 0xFFFFFF81, 0xFFFF8080, 0x12 }, results);
         }
+
+        [Fact]
+        public void LongMultiplyAccumulatesRdHiRdLo()
+        {
+            // mov.w r7, #0x20000000; movs r0, #2; movs r1, #3; then with r2 and r3 both 1:
+            // smlal r2, r3, r0, r1; umlal r2, r3, r0, r1; umaal r2, r3, r0, r1, each storing r2
+            // and r3; movs r0, #1; str r0, [r7]; b .
+            var results = Results(6, 0xf04f, 0x5700, 0x2002, 0x2103, 0x2201, 0x2301, 0xfbc0, 0x2301, 0x607a, 0x60bb,
+                0x2201, 0x2301, 0xfbe0, 0x2301, 0x60fa, 0x613b, 0x2201, 0x2301, 0xfbe0, 0x2361, 0x617a,
+                0x61bb, 0x2001, 0x6038, 0xe7fe);
+            Assert.Equal(new uint[] { 7, 1, 7, 1, 8, 0 }, results);
+        }
     }
 }
