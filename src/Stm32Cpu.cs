@@ -488,7 +488,7 @@ namespace Emulator
 		/// </summary>
 		public void WriteMemoryBlock(uint addr, byte[] data)
 		{
-			if ((addr & 3) != 0 && (data.Length & 3) != 0)
+			if ((addr & 3) != 0 || (data.Length & 3) != 0)
 				throw new Exception("Not supported");
 			int index = 0;
 			while (index < data.Length)

@@ -112,5 +112,12 @@ namespace Emulator.Tests
             Assert.Equal("$E01", Request("mzz,4"));
             Assert.Equal("$00000220", Request("m8000000,4"));
         }
+
+        [Fact]
+        public void BlockWriteOfPartOfAWordIsRefusedWhole()
+        {
+            Assert.Equal("$E01", Request("X20000000,6:abcdef"));
+            Assert.Equal("$00000000", Request("m20000000,4"));
+        }
     }
 }
