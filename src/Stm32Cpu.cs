@@ -2600,6 +2600,7 @@ namespace Emulator
                                 #region Extend and extend with add
 								op = (instruction & 0x00700000) >> 20;
 								Rd = (instruction & 0xF00) >> 8;
+								// The rotate field counts bytes: 1 is a rotation by 8 bits.
 								rotation = (instruction & 0x30) >> 1;
 								if (op == 4 && Rn != 15)
 								{
