@@ -21,16 +21,12 @@ namespace Emulator
         }
 
         /// <summary>
-        /// Frames a payload as $payload#checksum. A leading 'l' stays in the sent payload but is
-        /// left out of the checksum, and the qXfer XML replies here all start with it.
+        /// Frames a payload as $payload#checksum. The checksum covers the whole payload, also the
+        /// leading 'l' that the qXfer XML replies here start with.
         /// </summary>
         public static string FormatResponse(string response)
         {
-            string checkStr = response;
-            if (!string.IsNullOrEmpty(response) && response[0] == 'l') //gdb ignores this prefix
-                checkStr = response.Substring(1);
-
-            return "$" + response + "#" + GdbPacket.CalculateCRC(checkStr);
+            return "$" + response + "#" + GdbPacket.CalculateCRC(response);
         }
 
         /// <summary>

@@ -68,6 +68,7 @@ namespace Emulator.Tests
         public void StopsAtABreakpointAndNotifiesTheDebugger()
         {
             Assert.StartsWith("$PacketSize=c00;", Request("qSupported:multiprocess+;swbreak+"));
+            Assert.StartsWith("$l<?xml", Request("qXfer:features:read:target.xml:0,fff"));
             Assert.Equal("$00000220", Request("m8000000,4"));
             Assert.Equal("$OK", Request("Z0,800001c,2"));
             string reply = Request("vCont;c");
