@@ -112,8 +112,9 @@ namespace Emulator.UserControls
         /// </summary>
         private void SetScrollBar()
         {
-            //viewable rows
-            int ViewableRows = Height / LineHeight;
+            //viewable rows, at least one, so a console shorter than a line still scrolls to its
+            //newest row
+            int ViewableRows = Math.Max(1, Height / LineHeight);
 
             //Total data rows
             int DataRows = 0;

@@ -2,6 +2,7 @@ using System.Drawing;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Emulator.UserControls;
 using Xunit;
 
@@ -37,6 +38,14 @@ namespace Emulator.Tests
                 form.ShowUsartData(new UsartEventArgs((byte)'B', pin, slow));
                 var console = form.Controls.OfType<TextConsole>().Single();
                 Assert.Equal(new[] { "A", "<Data received with incorrect format>", "" }, Lines(console));
+                // A console shorter than one line still paints its newest rows.
+                form.Height = 100;
+                Assert.True(console.Height < 12);
+                form.ShowUsartData(new UsartEventArgs((byte)'\n', pin, Terminal));
+                using (var bitmap = new Bitmap(100, 10))
+                using (var graphics = Graphics.FromImage(bitmap))
+                    typeof(TextConsole).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(console, new object[] { new PaintEventArgs(graphics, new Rectangle(0, 0, 100, 10)) });
             }
         }
 
