@@ -6,6 +6,7 @@ using System.Security.Permissions;
 
 using System.Windows.Forms;
 using System.IO;
+using System.Security.Cryptography;
 
 
 
@@ -22,9 +23,9 @@ namespace Emulator
             foreach (string f in Directory.GetFiles(dir))
             {
                 FileInfo tmp = new FileInfo(f);
-                // Takes the first eight characters of the file name as the student number; a name
-                // shorter than eight characters throws and aborts the whole run.
-                sb.Append(tmp.Name.Substring(0,8));
+                // Takes the first eight characters of the file name as the student number, or the
+                // whole name when it is shorter.
+                sb.Append(tmp.Name.Substring(0, Math.Min(8, tmp.Name.Length)));
 
                 byte[] contents = File.ReadAllBytes(f);
                 // Saved work starts with a fixed 512 KiB image; anything shorter cannot hold the
@@ -36,34 +37,46 @@ namespace Emulator
                 }
 
                 // After the image come two length-prefixed encrypted strings, then a two-byte CRC
-                // over everything before it.
-                int pos = 512 * 1024;
-                int blackboardIdLen = BitConverter.ToInt32(contents, pos);
-                pos += 4;
+                // over everything before it. A length that runs past the end of the file makes the
+                // file invalid, and text that does not decrypt is damage that the CRC would show.
+                try
+                {
+                    int pos = 512 * 1024;
+                    int blackboardIdLen = BitConverter.ToInt32(contents, pos);
+                    pos += 4;
 
-                string blackboardId = SavedState.Decrypt(contents, pos, blackboardIdLen);
-                pos += blackboardIdLen;
+                    string blackboardId = SavedState.Decrypt(contents, pos, blackboardIdLen);
+                    pos += blackboardIdLen;
 
-                int commentLen = BitConverter.ToInt32(contents, pos);
-                pos += 4;
-                
-                string tmp2 = SavedState.Decrypt(contents, pos, commentLen);
-                pos += commentLen;
+                    int commentLen = BitConverter.ToInt32(contents, pos);
+                    pos += 4;
 
-                // The checksum covers bytes 0 to pos, the image plus both strings, so it must be
-                // computed after both lengths are consumed.
-                byte[] crc = Crc16.ComputeChecksum(contents, 0, pos);
+                    string tmp2 = SavedState.Decrypt(contents, pos, commentLen);
+                    pos += commentLen;
 
-                if (crc[0] != contents[pos] || crc[1] != contents[pos + 1])
+                    // The checksum covers bytes 0 to pos, the image plus both strings, so it must
+                    // be computed after both lengths are consumed.
+                    byte[] crc = Crc16.ComputeChecksum(contents, 0, pos);
+
+                    if (crc[0] != contents[pos] || crc[1] != contents[pos + 1])
+                    {
+                        sb.AppendLine(",CRC mismatch,,");
+                        continue;
+                    }
+                    else
+                    {
+                        // Values are written unquoted, so a comma inside either string shifts the
+                        // CSV columns.
+                        sb.AppendLine(string.Format(",OK,{0},{1}", blackboardId, tmp2));
+                    }
+                }
+                catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException)
+                {
+                    sb.AppendLine(",invalid file size,,");
+                }
+                catch (CryptographicException)
                 {
                     sb.AppendLine(",CRC mismatch,,");
-                    continue;
-                }
-                else
-                {
-                    // Values are written unquoted, so a comma inside either string shifts the CSV
-                    // columns.
-                    sb.AppendLine(string.Format(",OK,{0},{1}", blackboardId, tmp2));
                 }
             }
 
