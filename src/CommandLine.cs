@@ -25,7 +25,7 @@ namespace Emulator
                 FileInfo tmp = new FileInfo(f);
                 // Takes the first eight characters of the file name as the student number, or the
                 // whole name when it is shorter.
-                sb.Append(tmp.Name.Substring(0, Math.Min(8, tmp.Name.Length)));
+                sb.Append(CsvField(tmp.Name.Substring(0, Math.Min(8, tmp.Name.Length))));
 
                 byte[] contents = File.ReadAllBytes(f);
                 // Saved work starts with a fixed 512 KiB image; anything shorter cannot hold the
@@ -65,9 +65,7 @@ namespace Emulator
                     }
                     else
                     {
-                        // Values are written unquoted, so a comma inside either string shifts the
-                        // CSV columns.
-                        sb.AppendLine(string.Format(",OK,{0},{1}", blackboardId, tmp2));
+                        sb.AppendLine(string.Format(",OK,{0},{1}", CsvField(blackboardId), CsvField(tmp2)));
                     }
                 }
                 catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException)
@@ -82,6 +80,16 @@ namespace Emulator
 
             File.WriteAllText(outfile, sb.ToString());
             return 0;
+        }
+
+        /// <summary>
+        /// Quotes a value that holds a comma, a quote or a line break, doubling its quotes.
+        /// </summary>
+        static string CsvField(string value)
+        {
+            if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
     }
 }
