@@ -760,6 +760,11 @@ namespace Emulator
             var parms = packet.GetCommandParameters();
             uint addr = Convert.ToUInt32(parms[0], 16);
             uint len = Convert.ToUInt32(parms[1], 16);
+            // The data follows the ':' as two hex digits a byte.
+            var bytes = new byte[len];
+            for (int i = 0; i < len; i++)
+                bytes[i] = Convert.ToByte(parms[2].Substring(i * 2, 2), 16);
+            cpu.WriteMemoryBlock(addr, bytes);
             return "OK";
         }
         

@@ -115,10 +115,13 @@ namespace Emulator.Tests
         }
 
         [Fact]
-        public void BlockWriteOfPartOfAWordIsRefusedWhole()
+        public void MemoryWritesReachTheCpuInWholeWords()
         {
+            Assert.Equal("$OK", Request("M20000000,4:78563412"));
+            Assert.Equal("$78563412", Request("m20000000,4"));
+            // A block with part of a word is refused before any of it is written.
             Assert.Equal("$E01", Request("X20000000,6:abcdef"));
-            Assert.Equal("$00000000", Request("m20000000,4"));
+            Assert.Equal("$78563412", Request("m20000000,4"));
         }
     }
 }
