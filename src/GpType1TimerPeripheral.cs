@@ -319,8 +319,10 @@ namespace Emulator
                 // period.
                 up = !up;
             }
-            // AutoReset is off, so re-arming here also picks up any PSC or ARR change made during
-            // the period.
+            // One-pulse mode clears CEN at the update, which stops the timer. AutoReset is off, so
+            // re-arming here also picks up any PSC or ARR change made during the period.
+            if (cr1_opm == 1)
+                cr1_cen = 0;
             SetTimer();
         }
 
@@ -335,16 +337,17 @@ namespace Emulator
             double freq = (double)ClockRate / (psc + 1);
             if (cr1_cms == 0)
                 up = cr1_dir == 0;
-            // This is computed in uint, so ARR 0xFFFFFFFF (the reset value) wraps period to 0. In
-            // that case the interval is 0 ms, which System.Timers.Timer rejects.
-            uint period = arr + 1;
+            // This is computed in 64 bits, so ARR 0xFFFFFFFF (the reset value) gives 2^32 ticks
+            // rather than wrapping to a 0 ms interval, which System.Timers.Timer rejects.
+            ulong period = (ulong)arr + 1;
             cnt = 0;
             if (up) cnt = 0;
             else cnt = arr;
             timer.AutoReset = false;
             // The interval is in milliseconds, (ARR+1) ticks divided by the tick rate. For
-            // example, ARR 999 at 1 MHz gives 1 ms.
-            timer.Interval = (((double) period) * 1000  / freq);
+            // example, ARR 999 at 1 MHz gives 1 ms. The timer takes at most int.MaxValue ms, which
+            // the reset ARR passes from a 2 kHz tick rate down.
+            timer.Interval = Math.Min(((double) period) * 1000  / freq, int.MaxValue);
             timeStart = DateTime.Now;
             timer.Start();
         }

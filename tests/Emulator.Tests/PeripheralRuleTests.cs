@@ -97,5 +97,24 @@ namespace Emulator.Tests
             Assert.False(terminal.Equals(far));
             Assert.False(terminal.Equals(parity));
         }
+
+        [Fact]
+        public void TimerStartsWithTheResetAutoReload()
+        {
+            var cpu = new Stm32Cpu();
+            try
+            {
+                cpu.MemWrite(1u, 0x40023840);              // RCC_APB1ENR: TIM2
+                cpu.MemWrite(1u, 0x40000000);              // TIM2_CR1: CEN, ARR still all ones
+                Assert.Equal(1u, cpu.MemReadWord(0x40000000));
+                cpu.MemWrite(15999u, 0x40000028);          // TIM2_PSC: a 1 kHz count
+                cpu.MemWrite(1u, 0x40000000);
+                cpu.MemWrite(0u, 0x40000000);
+            }
+            finally
+            {
+                cpu.Kill();
+            }
+        }
     }
 }
