@@ -151,15 +151,15 @@ namespace Emulator
                                 GetFunc = () => 0,
                                 SetFunc = (val) =>
                                                 {
-                                                    // The low half of BSRR sets ODR bits. The high half
-                                                    // is then applied as a reset, so when both halves
-                                                    // name the same pin the reset wins. For example,
-                                                    // 0x00010001 leaves bit 0 cleared.
-                                                    odr |= val & 0xFFFF;
+                                                    // The high half of BSRR resets ODR bits. The low
+                                                    // half is then applied as a set, so when both halves
+                                                    // name the same pin the set wins. For example,
+                                                    // 0x00010001 leaves bit 0 set.
                                                     // Because val is shifted right by 16, ~(val >> 16)
                                                     // clears only the ODR bits named in the high half,
                                                     // and the upper 16 bits of ODR are also cleared.
                                                     odr &= ~(val >> 16);
+                                                    odr |= val & 0xFFFF;
                                                     UpdatePortState();
                                                 }
                             },
@@ -329,8 +329,10 @@ namespace Emulator
         /// </summary>
         public void Reset()
         {
-            // Only the clock is turned off. Register values such as MODER and ODR are kept.
+            // The clock is turned off and the registers go back to 0, their values at power-on.
             ClockEnabled = false;
+            odr = moder = otyper = ospeedr = pupdr = lckr = afrl = afrh = 0;
+            periph.UpdatePeripheralPinMappings();
         }
     }
 }

@@ -116,5 +116,25 @@ namespace Emulator.Tests
                 cpu.Kill();
             }
         }
+
+        [Fact]
+        public void GpioBsrrSetWinsAndAPortResetClearsItsRegisters()
+        {
+            var cpu = new Stm32Cpu();
+            try
+            {
+                cpu.MemWrite(8u, 0x40023830);              // RCC_AHB1ENR: GPIOD
+                cpu.MemWrite(0x01000000u, 0x40020C00);     // GPIOD_MODER: PD12 output
+                cpu.MemWrite(0x10001000u, 0x40020C18);     // BSRR: set and reset PD12
+                Assert.Equal(0x1000u, cpu.MemReadWord(0x40020C14));
+                cpu.MemWrite(8u, 0x40023810);              // RCC_AHB1RSTR: GPIOD
+                Assert.Equal(0u, cpu.MemReadWord(0x40020C00));
+                Assert.Equal(0u, cpu.MemReadWord(0x40020C14));
+            }
+            finally
+            {
+                cpu.Kill();
+            }
+        }
     }
 }
