@@ -179,6 +179,7 @@ namespace Emulator
                         (rcc_cr_hsion << 1) |
                         (rcc_cr_hsitrim << 0) |
                         (rcc_cr_hseon << 16) |
+                        (rcc_cr_hseon << 17) |
                         (rcc_cr_hsebyp << 18) |
                         (rcc_cr_csson << 19) |
                         (rcc_cr_pllon << 24) |
@@ -240,7 +241,7 @@ namespace Emulator
                      {
                          rcc_cfgr_mco2 = 0x03 & (val >> 30);
                          rcc_cfgr_mco2pre = 0x07 & (val >> 27);
-                         rcc_cfgr_mco1pre = 0x03 & (val >> 24);
+                         rcc_cfgr_mco1pre = 0x07 & (val >> 24);
                          rcc_cfgr_i2ssrc = 0x01 & (val >> 23);
                          rcc_cfgr_mco1 = 0x03 & (val >> 21);
                          rcc_cfgr_rtcpre = 0x1f & (val >> 16);
@@ -730,13 +731,13 @@ namespace Emulator
             }
             else
             {
-                // When TIMPRE is 1, divisors of 1 or 2 give timers the bus clock itself, and
-                // larger divisors multiply the bus clock by 4. For example, 24 MHz with a divisor
-                // of 4 gives 96 MHz, which equals HCLK.
-                if (d2 <= 2) apb1TimerClkRate = apb1PeriphClkRate;
+                // When TIMPRE is 1, divisors of 1 or 2 give timers HCLK, and larger divisors
+                // multiply the bus clock by 4. For example, 24 MHz with a divisor of 4 gives
+                // 96 MHz, which equals HCLK.
+                if (d2 <= 2) apb1TimerClkRate = hClkRate;
                 else apb1TimerClkRate = apb1PeriphClkRate * 4;
 
-                if (d3 <= 2) apb2TimerClkRate = apb2PeriphClkRate;
+                if (d3 <= 2) apb2TimerClkRate = hClkRate;
                 else apb2TimerClkRate = apb2PeriphClkRate * 4;
             }
 
@@ -1016,6 +1017,11 @@ namespace Emulator
             // the end of this method runs.
             rcc_cr_hsitrim = 0x80;
             rcc_cr_hsion = 0x01;
+            rcc_cr_hseon = 0x00;
+            rcc_cr_hsebyp = 0x00;
+            rcc_cr_csson = 0x00;
+            rcc_cr_pllon = 0x00;
+            rcc_cr_plli2son = 0x00;
             rcc_pllcfgr_pllq = 0x04;
             rcc_pllcfgr_pllsrc = 0x00;
             rcc_pllcfgr_pllp = 0x00;

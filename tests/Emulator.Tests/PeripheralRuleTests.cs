@@ -136,5 +136,20 @@ namespace Emulator.Tests
                 cpu.Kill();
             }
         }
+
+        [Fact]
+        public void HseReadsReadyOnceOn()
+        {
+            var cpu = new Stm32Cpu();
+            try
+            {
+                cpu.MemWrite(cpu.MemReadWord(0x40023800) | 1u << 16, 0x40023800);   // RCC_CR: HSEON
+                Assert.Equal(1u << 17, cpu.MemReadWord(0x40023800) & 1u << 17);
+            }
+            finally
+            {
+                cpu.Kill();
+            }
+        }
     }
 }
