@@ -130,8 +130,14 @@ namespace Emulator
                                                             sr1_btf = 1; //My guess: What was in the DR should be acked if ACK is set
                                                         sr1_rxne = 1;
                                                     }
+                                                    // A pending STOP ends the transfer with this last
+                                                    // byte and releases the bus.
                                                     if (cr1_stop == 1)
-                                                        cr1_stop = 0; //Stop has only been set due to a NACK. Clear since datastream about to end
+                                                    {
+                                                        cr1_stop = 0;
+                                                        sr2_msl = 0;
+                                                        sr2_busy = 0;
+                                                    }
                                                     return temp;
                                                 },
                             SetFunc = (val) =>
@@ -199,8 +205,9 @@ namespace Emulator
                             GetFunc = () => 
                                         {
                                             // This clears ADDR after an SR1 read and, in receiver
-                                            // mode, pre-fetches the first byte into DR.
-                                            if (sr1read)
+                                            // mode, pre-fetches the first byte into DR; later SR2
+                                            // reads, with ADDR clear, fetch nothing.
+                                            if (sr1read && sr1_addr == 1)
                                             {
                                                 sr1_addr = 0;
 
@@ -295,9 +302,8 @@ namespace Emulator
 
         private void UpdateI2cConfig()
         {
-            // The config is rebuilt on every reset and rate change, but the clock rate is never
-            // copied into it, so clockRate stays 0.
-            config = new I2cConfig();
+            // The config is rebuilt with the clock rate on every reset and rate change.
+            config = new I2cConfig { clockRate = ClockRate };
         }
 
         public event EventHandler<I2cEventArgs> MasterReadWrite;

@@ -151,5 +151,37 @@ namespace Emulator.Tests
                 cpu.Kill();
             }
         }
+
+        [Fact]
+        public void I2cReceiverFetchesOnceAfterTheAddressAndStopReleasesTheBus()
+        {
+            var cpu = new Stm32Cpu();
+            try
+            {
+                var bus = new System.Collections.Generic.List<string>();
+                cpu.Peripherals.I2cMasterEvent += (s, e) =>
+                {
+                    bus.Add((e.IsAddr ? "A" : e.IsRead ? "R" : "W") + e.Data.ToString("X2"));
+                    e.Ack = true;
+                    if (e.IsRead)
+                        e.Data = 0x99;
+                };
+                cpu.MemWrite(1u << 21, 0x40023840);        // RCC_APB1ENR: I2C1
+                cpu.MemWrite(0x501u, 0x40005400);          // CR1: PE, ACK, START
+                cpu.MemWrite(0xA1u, 0x40005410);           // DR: address 0x50, read
+                cpu.MemReadWord(0x40005414);               // SR1, then SR2 clears ADDR
+                cpu.MemReadWord(0x40005418);
+                cpu.MemReadWord(0x40005418);               // SR2 polled again
+                cpu.MemWrite(0x201u, 0x40005400);          // CR1: PE, STOP
+                Assert.Equal(0x99u, cpu.MemReadWord(0x40005410));
+                Assert.Equal(0u, cpu.MemReadWord(0x40005418) & 1);   // MSL
+                cpu.MemReadWord(0x40005410);
+                Assert.Equal(new[] { "AA1", "R00" }, bus);
+            }
+            finally
+            {
+                cpu.Kill();
+            }
+        }
     }
 }
