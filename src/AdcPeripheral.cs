@@ -178,7 +178,8 @@ namespace Emulator
 
                 // ADC_DR
                 new MemoryMappedRegister {
-                    GetFunc = () => { dmareq = false; return dr; },
+                    // Reading the data clears the end-of-conversion flag.
+                    GetFunc = () => { dmareq = false; sr_eoc = 0; return dr; },
                     SetFunc = (val) => { /* do nothing */ }
                 },
                 
@@ -223,13 +224,15 @@ namespace Emulator
         }
 
         /// <summary>
-        /// Register clearing happens on the worker thread, so the values do not change until its
-        /// next loop pass.
+        /// Register clearing happens on the worker thread; once it runs, Reset waits for it, so
+        /// registers written right after are not cleared.
         /// </summary>
         public void Reset()
         {
             this.ClockEnabled = false;
             reset = true;
+            while (reset && adcThread != null && adcThread.IsAlive && !shutdown)
+                Thread.Sleep(1);
         }
         public void Kill()
         {
@@ -316,16 +319,17 @@ namespace Emulator
                     Thread.Sleep(1);
                     continue;
                 }
-                // A conversion begins when cr2 bit 1 or bit 30 is set. Neither bit is cleared
-                // here, so conversions repeat for as long as either stays set.
+                // A conversion begins when cr2 bit 1 (continuous) or bit 30 (software start) is
+                // set. The start bit clears as the conversion starts, so it converts once.
                 if ((cr2 & 2) == 2 || ((cr2 >> 30) & 1) == 1)
                 {
+                    cr2 &= ~0x40000000u;
                     // Single conversion or Software start
                     int seqlength = 1;
-                    // In scan mode (cr1 bit 8) the length comes from sqr1 bits 20-23. That field
-                    // is used as the count directly, so a value of 0 converts nothing.
+                    // In scan mode (cr1 bit 8) the length comes from sqr1 bits 20-23, which hold
+                    // the count less one.
                     if ((cr1 & 0x00000100) == 0x00000100)
-                        seqlength = ((int)sqr1 >> 20) & 0xf;
+                        seqlength = (((int)sqr1 >> 20) & 0xf) + 1;
 
                     for (int i = 0; i < seqlength; i++)
                     {
@@ -353,9 +357,8 @@ namespace Emulator
                             case 14: chan = (int)(sqr1 >> 10) & 0x1f; break;
                             case 15: chan = (int)(sqr1 >> 15) & 0x1f; break;
                         }
-                        // A channel number of 16 or more is out of range for the 16-entry pins
-                        // array and throws on this thread.
-                        AdcEventArgs evt = new AdcEventArgs(pins[chan], config);
+                        // Channels 16 to 18 are internal and have no pin.
+                        AdcEventArgs evt = new AdcEventArgs(chan < pins.Length ? pins[chan] : McuPin.Undefined, config);
                         // The sample value comes from the event handler; with no subscriber the
                         // data register gets whatever default AdcEventArgs supplies.
                         if (Sample != null)

@@ -183,5 +183,30 @@ namespace Emulator.Tests
                 cpu.Kill();
             }
         }
+
+        [Fact]
+        public void AdcScanConvertsTheWholeSequenceAndReadingDataClearsEoc()
+        {
+            using (var board = new TestBoard(cpu => cpu.SetProgramMemory(TestBoard.Image(0xe7fe))))   // b .
+            {
+                var cpu = board.Cpu;
+                cpu.Peripherals.SampleAnalogData += (s, e) => e.Data = e.Pin.IsUndefined ? 77u : 1234u;
+                board.Run();
+                cpu.MemWrite(1u, 0x40023830);              // RCC_AHB1ENR: GPIOA
+                cpu.MemWrite(0xCu, 0x40020000);            // GPIOA_MODER: PA1 analog
+                cpu.MemWrite(1u << 8, 0x40023844);         // RCC_APB2ENR: ADC1
+                cpu.MemWrite(1u << 8, 0x40012004);         // ADC_CR1: SCAN
+                cpu.MemWrite(1u, 0x40012034);              // ADC_SQR3: channel 1, SQR1 L 0: one
+                cpu.MemWrite(0x40000001u, 0x40012008);     // ADC_CR2: ADON, SWSTART
+                Assert.True(TestBoard.WaitFor(() => (cpu.MemReadWord(0x40012000) & 2) != 0));
+                Assert.Equal(1234u, cpu.MemReadWord(0x4001204C));
+                Assert.Equal(0u, cpu.MemReadWord(0x40012000) & 2);
+                // Channel 16 is internal: it has no pin.
+                cpu.MemWrite(16u, 0x40012034);
+                cpu.MemWrite(0x40000001u, 0x40012008);
+                Assert.True(TestBoard.WaitFor(() => (cpu.MemReadWord(0x40012000) & 2) != 0));
+                Assert.Equal(77u, cpu.MemReadWord(0x4001204C));
+            }
+        }
     }
 }
