@@ -130,9 +130,9 @@ namespace Emulator
             // raises a request when any one of them does.
             dma1.SetupRequests(new DmaRequest[8, 8]
             {
-                { new DmaRequest(spi3.DmaReqTx), new DmaRequest(i2c1.DmaReqRx), new DmaRequest(timer4.DmaReqCh1), null, null, null, new DmaRequest(() => timer5.DmaReqCh3() || timer5.DmaReqUp()), null },
+                { new DmaRequest(spi3.DmaReqRx), new DmaRequest(i2c1.DmaReqRx), new DmaRequest(timer4.DmaReqCh1), null, null, null, new DmaRequest(() => timer5.DmaReqCh3() || timer5.DmaReqUp()), null },
                 { new DmaRequest(i2c1.DmaReqTx), new DmaRequest(i2c3.DmaReqRx), null, new DmaRequest(() => timer2.DmaReqUp() || timer2.DmaReqCh3()), null, null, new DmaRequest(() => timer5.DmaReqCh4() || timer5.DmaReqTrig()), null },
-                { new DmaRequest(spi1.DmaReqRx), null, null, new DmaRequest(i2c3.DmaReqRx), null, new DmaRequest(() => timer3.DmaReqCh4() || timer3.DmaReqUp()), new DmaRequest(timer5.DmaReqCh1), new DmaRequest(i2c2.DmaReqRx) },
+                { new DmaRequest(spi3.DmaReqRx), null, null, new DmaRequest(i2c3.DmaReqRx), null, new DmaRequest(() => timer3.DmaReqCh4() || timer3.DmaReqUp()), new DmaRequest(timer5.DmaReqCh1), new DmaRequest(i2c2.DmaReqRx) },
                 { new DmaRequest(spi2.DmaReqRx), null, new DmaRequest(timer4.DmaReqCh2), null, null, null, new DmaRequest(() => timer5.DmaReqCh4() || timer5.DmaReqTrig()), new DmaRequest(i2c2.DmaReqRx) },
                 { new DmaRequest(spi2.DmaReqTx), null, null, new DmaRequest(i2c3.DmaReqTx), null, new DmaRequest(() => timer3.DmaReqCh1() || timer3.DmaReqTrig()), new DmaRequest(timer5.DmaReqCh2), null },
                 { new DmaRequest(spi3.DmaReqTx), new DmaRequest(i2c1.DmaReqRx), null, new DmaRequest(timer2.DmaReqCh1), new DmaRequest(usart2.DmaReqRx), new DmaRequest(timer3.DmaReqCh2), new DmaRequest(i2c3.DmaReqTx), null },
@@ -836,7 +836,7 @@ namespace Emulator
             else spi1.MosiPin = McuPin.Undefined;
 
             if (((gpioA.MODER >> 12) & 0x03) == 0x02 && ((gpioA.AFRL >> 24) & 0x0f) == 5) spi1.MisoPin = new McuPin { Port = GpioPort.GpioA, Pin = 6 };
-            else if (((gpioB.MODER >> 8) & 0x03) == 0x02 && ((gpioB.AFRL >> 8) & 0x0f) == 5) spi1.MisoPin = new McuPin { Port = GpioPort.GpioB, Pin = 4 };
+            else if (((gpioB.MODER >> 8) & 0x03) == 0x02 && ((gpioB.AFRL >> 16) & 0x0f) == 5) spi1.MisoPin = new McuPin { Port = GpioPort.GpioB, Pin = 4 };
             else spi1.MisoPin = McuPin.Undefined;
 
             // PA4 and PA15 serve both SPI1 and SPI3. The AF number, 5 or 6, decides which

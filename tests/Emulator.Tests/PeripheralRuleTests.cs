@@ -208,5 +208,39 @@ namespace Emulator.Tests
                 Assert.Equal(77u, cpu.MemReadWord(0x4001204C));
             }
         }
+
+        [Fact]
+        public void SpiFindsMisoOnPB4AndDma1Streams0And2ReceiveForSpi3()
+        {
+            using (var board = new TestBoard(cpu => cpu.SetProgramMemory(TestBoard.Image(0xe7fe))))   // b .
+            {
+                var cpu = board.Cpu;
+                McuPin miso = McuPin.Undefined;
+                cpu.Peripherals.SpiMasterTransmitReceive += (s, e) => { miso = e.MisoPin; e.RxDataByte = 0xA5; };
+                board.Run();
+                cpu.MemWrite(2u | 1u << 21, 0x40023830);   // RCC_AHB1ENR: GPIOB, DMA1
+                cpu.MemWrite(1u << 12, 0x40023844);        // RCC_APB2ENR: SPI1
+                cpu.MemWrite(1u << 15, 0x40023840);        // RCC_APB1ENR: SPI3
+                cpu.MemWrite(0x200u, 0x40020400);          // GPIOB_MODER: PB4 alternate
+                cpu.MemWrite(5u << 16, 0x40020420);        // GPIOB_AFRL: PB4 AF5
+                cpu.MemWrite(0x44u, 0x40013000);           // SPI1_CR1: SPE, MSTR
+                cpu.MemWrite(0x3Cu, 0x4001300C);
+                Assert.Equal(4, miso.Pin);
+                Assert.Equal(GpioPort.GpioB, miso.Port);
+
+                cpu.MemWrite(1u, 0x40003C04);              // SPI3_CR2: RXDMAEN
+                cpu.MemWrite(0x44u, 0x40003C00);           // SPI3_CR1: SPE, MSTR
+                foreach (uint stream in new uint[] { 0, 2 })
+                {
+                    uint regs = 0x40026010 + stream * 0x18, target = 0x20000100 + stream;
+                    cpu.MemWrite(1u, regs + 4);            // NDTR
+                    cpu.MemWrite(0x40003C0Cu, regs + 8);   // PAR: SPI3_DR
+                    cpu.MemWrite(target, regs + 12);       // M0AR
+                    cpu.MemWrite(0x401u, regs);            // CR: channel 0, MINC, EN
+                    cpu.MemWrite(0x3Cu, 0x40003C0C);
+                    Assert.True(TestBoard.WaitFor(() => cpu.ReadMemoryBlock(target, 1)[0] == 0xA5));
+                }
+            }
+        }
     }
 }
