@@ -3961,17 +3961,9 @@ namespace Emulator
 					carry_out = carry_in;
 					break;
 				case SRType.SRType_LSL:
-					if (amount == 0)
-					{
-						result = value;
-						carry_out = carry_in;
-					}
-					else
-					{
-						shifted = LSL_C(value, Math.Min(amount, 33u));
-						result = shifted.Item1;
-						carry_out = shifted.Item2;
-					}
+					shifted = LSL_C(value, Math.Min(amount, 33u));
+					result = shifted.Item1;
+					carry_out = shifted.Item2;
 					break;
 				case SRType.SRType_LSR:
 					shifted = LSR_C(value, Math.Min(amount, 33u));
