@@ -133,7 +133,7 @@ namespace Emulator
 				return (PSR & 0x0700fe00);
 			}
 		}
-		protected uint ISPR {
+		protected uint IPSR {
 			get {
 				return (PSR & 0x000000ff);
 			}
@@ -935,10 +935,9 @@ namespace Emulator
 				// the difference.
 				PC += 2;
 
-                // 59392 is 0xE800. A first halfword whose top five bits are 11101, 11110 or 11111
-                // starts a 32-bit Thumb instruction, so every value below it is a complete 16-bit
-                // instruction.
-                if (hw1 < 59392)
+                // A first halfword whose top five bits are 11101, 11110 or 11111 starts a 32-bit
+                // Thumb instruction, so every value below 0xE800 is a complete 16-bit instruction.
+                if (hw1 < 0xE800)
                 {
                     #region 16 bit instruction
                     uint instruction = hw1;
@@ -2316,8 +2315,7 @@ namespace Emulator
 									else if (type == 2)
 									{
 										// ASR immediate
-										shiftN = imm5 == 0 ? 32u : imm5;
-										shiftOut = Shift_C(R[Rm], SRType.SRType_ASR, shiftN, flagC);
+										shiftOut = Shift_C(R[Rm], SRType.SRType_ASR, imm5 == 0 ? 32u : imm5, flagC);
 										shifted = shiftOut.Item1;
 										carry = shiftOut.Item2;
 										R[Rd] = shifted;
@@ -3395,10 +3393,10 @@ namespace Emulator
 							// Bit 24 selects sign extension for byte and halfword loads, bit 20
 							// selects load, and bits 22..21 give the size: 0 byte, 1 halfword, 2
 							// word.
-							setFlags = instruction & 0x01000000;
+							uint signExtend = instruction & 0x01000000;
 							Rt = (instruction & 0xF000) >> 12;
 							opcode = (instruction & 0x00600000) >> 21;
-							temp = instruction & 0x00100000;
+							uint load = instruction & 0x00100000;
 							Rn = (instruction & 0xF0000) >> 16;
 							address = 0;
 							writebackAddress = 0;
@@ -3468,7 +3466,7 @@ namespace Emulator
 							else
 								throw new InvalidInstructionException();
 
-							if (temp == 0)
+							if (load == 0)
 							{
 								switch (opcode)
 								{
@@ -3494,14 +3492,14 @@ namespace Emulator
 								{
 									case 0:
 										// LDRB, LDRSB
-										if (setFlags == 0)
+										if (signExtend == 0)
 											R[Rt] = MemReadByte(address);
 										else
 											R[Rt] = (uint)(sbyte)MemReadByte(address);
 										break;
 									case 1:
 										// LDRH, LDRSH
-										if (setFlags == 0)
+										if (signExtend == 0)
 											R[Rt] = MemReadHalfWord(address);
 										else
 											R[Rt] = (uint)(short)MemReadHalfWord(address);
@@ -3746,8 +3744,7 @@ namespace Emulator
 			// second runs on NE; after that it clears to 0.
 			if (!startItBlock && IsInItBlock)
 			{
-				uint nibble = ITSTATE & 0xf;
-				if (nibble == 8)
+				if (IsLastInItBlock)
 					ITSTATE = 0;
 				else
 					ITSTATE = (ITSTATE & 0xe0) + ((ITSTATE & 0x0f) << 1);
@@ -3872,9 +3869,9 @@ namespace Emulator
 			return ROL_C(x, n).Item1;
 		}
 
-		private uint RRX(uint x, uint n)
+		private uint RRX(uint x, uint C_in)
 		{
-			return RRX_C(x, n).Item1;
+			return RRX_C(x, C_in).Item1;
 		}
 
 		/// <summary>
