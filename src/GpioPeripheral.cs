@@ -102,36 +102,32 @@ namespace Emulator
                                                     // pins report pinState, output pins echo their ODR
                                                     // bit, and alternate-function and analog pins read
                                                     // as 0.
-                                                    uint temp = 0;
-                                                    uint temp1 = 0;
-                                                    uint temp2 = 0;
-                                                    uint temp3 = 0;
+                                                    uint bit = 0;
+                                                    uint idr = 0;
                                                     for (int i = 0; i < 16; i++)
                                                     {
                                                         // MODER uses two bits per pin. For example, pin 5
                                                         // reads bits 11:10, so the shift is 10.
-                                                        temp = ((uint)moder >> (i * 2) & 0x3);
-                                                        temp1 = ((uint)otyper >> (i) & 0x1);
-                                                        switch (temp)
+                                                        switch (moder >> (i * 2) & 0x3)
                                                         {
                                                             case 0: //Input
-                                                                temp2 = (uint)(pinState[i] ? 1 : 0);
+                                                                bit = pinState[i] ? 1u : 0u;
                                                                 break;
                                                             case 1: //Output
-                                                                temp2 = ((uint)odr >> (i) & 0x1);
+                                                                bit = odr >> i & 0x1;
                                                                 break;
                                                             case 2: //Alternate function
-                                                                temp2 = (uint)0;
+                                                                bit = 0;
                                                                 break;
                                                             case 3: //Analog
-                                                                temp2 = (uint)0;
+                                                                bit = 0;
                                                                 break;
                                                         }
                                                         // Each pin's value is 0 or 1, so OR-ing it at bit i
                                                         // builds the 16-bit input word.
-                                                        temp3 |= temp2 << i;
+                                                        idr |= bit << i;
                                                     }
-                                                    return (uint)temp3;
+                                                    return idr;
                                                 },
                                 SetFunc = (val) =>
                                                 {  //This register is read-only
@@ -202,14 +198,11 @@ namespace Emulator
             // level actually changed.
             bool[] oldState = new bool[16];
             Array.Copy(pinState, oldState, 16);
-            uint temp = 0, temp1 = 0;
             for (int i=0;i<16;i++)
             {
-                temp = ((uint)moder >> (i*2) & 0x3);
-                temp1 = ((uint)otyper >> (i) & 0x1);
                 // Only output pins are driven from ODR. Input pin levels come solely from
                 // SetPinState.
-                if (temp==1)
+                if ((moder >> (i*2) & 0x3)==1)
                 {
                     pinState[i] = ((odr>>i) & 0x1) == 1;
                     if (pinState[i]!=oldState[i])
@@ -234,10 +227,8 @@ namespace Emulator
             bool oldState = pinState[pin];
             
             // pin must be 0..15, otherwise pinState indexing throws.
-            uint temp = ((uint) moder >> (pin * 2) & 0x3);
-            uint temp1 = ((uint) otyper >> (pin) & 0x1);
             //Pin is in input mode
-            if (temp==0)
+            if ((moder >> (pin * 2) & 0x3)==0)
             {
                 if (oldState != high)
                 {
