@@ -4,7 +4,7 @@ using System.Timers;
 namespace Emulator
 {
     /// <summary>
-    /// This class is used to emulate the GP Type 1 timer peripherals (TIM1)
+    /// This class is used to emulate the GP Type 1 timer peripherals (TIM2 to TIM5)
     /// </summary>
     public class GpType1TimerPeripheral : TimerPeripheral
     {
@@ -76,14 +76,14 @@ namespace Emulator
                                              (cr1_cms << 5) | (cr1_arpe << 7) | (cr1_ckd << 8)),
                             SetFunc = (val) =>
                                             {
-                                                cr1_cen = val & (uint)0x1;
-                                                cr1_udis = (val>>1) & (uint)0x1;
-                                                cr1_urs = (val>>2) & (uint)0x1;
-                                                cr1_opm = (val>>3) & (uint)0x1;
-                                                cr1_dir = (val>>4) & (uint)0x1;
-                                                cr1_cms = (val>>5) & (uint)0x3;
-                                                cr1_arpe = (val>>7) & (uint)0x1;
-                                                cr1_ckd = (val>>8) & (uint)0x3;
+                                                cr1_cen = val & 0x1;
+                                                cr1_udis = (val>>1) & 0x1;
+                                                cr1_urs = (val>>2) & 0x1;
+                                                cr1_opm = (val>>3) & 0x1;
+                                                cr1_dir = (val>>4) & 0x1;
+                                                cr1_cms = (val>>5) & 0x3;
+                                                cr1_arpe = (val>>7) & 0x1;
+                                                cr1_ckd = (val>>8) & 0x3;
                                                 // Any CR1 write restarts the period from the
                                                 // beginning, even when CEN was already set.
                                                 SetTimer();
@@ -340,7 +340,6 @@ namespace Emulator
             // This is computed in 64 bits, so ARR 0xFFFFFFFF (the reset value) gives 2^32 ticks
             // rather than wrapping to a 0 ms interval, which System.Timers.Timer rejects.
             ulong period = (ulong)arr + 1;
-            cnt = 0;
             if (up) cnt = 0;
             else cnt = arr;
             timer.AutoReset = false;

@@ -3,7 +3,7 @@ using System;
 namespace Emulator
 {
     /// <summary>
-    /// This class is used to emulate the GP Type 2 Timers (TIM2,3,4,5,9,10,11)
+    /// This class is used to emulate the GP Type 2 Timers (TIM9, TIM10, TIM11)
     /// </summary>
     public class GpType2TimerPeripheral : TimerPeripheral
     {
