@@ -22,10 +22,10 @@ namespace Emulator
 
             foreach (string f in Directory.GetFiles(dir))
             {
-                FileInfo tmp = new FileInfo(f);
+                FileInfo file = new FileInfo(f);
                 // Takes the first eight characters of the file name as the student number, or the
                 // whole name when it is shorter.
-                sb.Append(CsvField(tmp.Name.Substring(0, Math.Min(8, tmp.Name.Length))));
+                sb.Append(CsvField(file.Name.Substring(0, Math.Min(8, file.Name.Length))));
 
                 byte[] contents = File.ReadAllBytes(f);
                 // Saved work starts with a fixed 512 KiB image; anything shorter cannot hold the
@@ -48,11 +48,11 @@ namespace Emulator
                     string blackboardId = SavedState.Decrypt(contents, pos, blackboardIdLen);
                     pos += blackboardIdLen;
 
-                    int commentLen = BitConverter.ToInt32(contents, pos);
+                    int macAddressLen = BitConverter.ToInt32(contents, pos);
                     pos += 4;
 
-                    string tmp2 = SavedState.Decrypt(contents, pos, commentLen);
-                    pos += commentLen;
+                    string macAddress = SavedState.Decrypt(contents, pos, macAddressLen);
+                    pos += macAddressLen;
 
                     // The checksum covers bytes 0 to pos, the image plus both strings, so it must
                     // be computed after both lengths are consumed.
@@ -65,7 +65,7 @@ namespace Emulator
                     }
                     else
                     {
-                        sb.AppendLine(string.Format(",OK,{0},{1}", CsvField(blackboardId), CsvField(tmp2)));
+                        sb.AppendLine(string.Format(",OK,{0},{1}", CsvField(blackboardId), CsvField(macAddress)));
                     }
                 }
                 catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException)
