@@ -345,16 +345,16 @@ namespace Emulator
                      {
                          // The read value is rebuilt from each peripheral's own ClockEnabled flag,
                          // so it always matches what the peripherals hold.
-                         uint c = 0;
-                         if (dma2.ClockEnabled) c |= (uint)(1 << 22);
-                         if (dma1.ClockEnabled) c |= (uint)(1 << 21);
-                         if (gpioH.ClockEnabled) c |= (uint)(1 << 7);
-                         if (gpioE.ClockEnabled) c |= (uint)(1 << 4);
-                         if (gpioD.ClockEnabled) c |= (uint)(1 << 3);
-                         if (gpioC.ClockEnabled) c |= (uint)(1 << 2);
-                         if (gpioB.ClockEnabled) c |= (uint)(1 << 1);
-                         if (gpioA.ClockEnabled) c |= (uint)(1 << 0);
-                         return c;
+                         uint ahb1enr = 0;
+                         if (dma2.ClockEnabled) ahb1enr |= (uint)(1 << 22);
+                         if (dma1.ClockEnabled) ahb1enr |= (uint)(1 << 21);
+                         if (gpioH.ClockEnabled) ahb1enr |= (uint)(1 << 7);
+                         if (gpioE.ClockEnabled) ahb1enr |= (uint)(1 << 4);
+                         if (gpioD.ClockEnabled) ahb1enr |= (uint)(1 << 3);
+                         if (gpioC.ClockEnabled) ahb1enr |= (uint)(1 << 2);
+                         if (gpioB.ClockEnabled) ahb1enr |= (uint)(1 << 1);
+                         if (gpioA.ClockEnabled) ahb1enr |= (uint)(1 << 0);
+                         return ahb1enr;
                      },
                      SetFunc = val =>
                      {
@@ -390,18 +390,18 @@ namespace Emulator
                 {
                      GetFunc = () => 
                      {
-                         uint e = 0;
-                         if (i2c3.ClockEnabled) e |= (uint)(1 << 23);
-                         if (i2c2.ClockEnabled) e |= (uint)(1 << 22);
-                         if (i2c1.ClockEnabled) e |= (uint)(1 << 21);
-                         if (usart2.ClockEnabled) e |= (uint)(1 << 17);
-                         if (spi3.ClockEnabled) e |= (uint)(1 << 15);
-                         if (spi2.ClockEnabled) e |= (uint)(1 << 14);
-                         if (timer5.ClockEnabled) e |= (uint)(1 << 3);
-                         if (timer4.ClockEnabled) e |= (uint)(1 << 2);
-                         if (timer3.ClockEnabled) e |= (uint)(1 << 1);
-                         if (timer2.ClockEnabled) e |= (uint)(1 << 0);
-                         return e;
+                         uint apb1enr = 0;
+                         if (i2c3.ClockEnabled) apb1enr |= (uint)(1 << 23);
+                         if (i2c2.ClockEnabled) apb1enr |= (uint)(1 << 22);
+                         if (i2c1.ClockEnabled) apb1enr |= (uint)(1 << 21);
+                         if (usart2.ClockEnabled) apb1enr |= (uint)(1 << 17);
+                         if (spi3.ClockEnabled) apb1enr |= (uint)(1 << 15);
+                         if (spi2.ClockEnabled) apb1enr |= (uint)(1 << 14);
+                         if (timer5.ClockEnabled) apb1enr |= (uint)(1 << 3);
+                         if (timer4.ClockEnabled) apb1enr |= (uint)(1 << 2);
+                         if (timer3.ClockEnabled) apb1enr |= (uint)(1 << 1);
+                         if (timer2.ClockEnabled) apb1enr |= (uint)(1 << 0);
+                         return apb1enr;
                      },
                      SetFunc = val =>
                      {
@@ -423,19 +423,19 @@ namespace Emulator
                 {
                      GetFunc = () => 
                      {
-                         uint g = 0;
-                         if (spi5.ClockEnabled) g |= (uint)(1 << 20);
-                         if (timer11.ClockEnabled) g |= (uint)(1 << 18);
-                         if (timer10.ClockEnabled) g |= (uint)(1 << 17);
-                         if (timer9.ClockEnabled) g |= (uint)(1 << 16);
-                         if (sysCfg.ClockEnabled) g |= (uint)(1 << 14);
-                         if (spi4.ClockEnabled) g |= (uint)(1 << 13);
-                         if (spi1.ClockEnabled) g |= (uint)(1 << 12);
-                         if (adc1.ClockEnabled) g |= (uint)(1 << 8);
-                         if (usart6.ClockEnabled) g |= (uint)(1 << 5);
-                         if (usart1.ClockEnabled) g |= (uint)(1 << 4);
-                         if (timer1.ClockEnabled) g |= (uint)(1 << 0);
-                         return g;
+                         uint apb2enr = 0;
+                         if (spi5.ClockEnabled) apb2enr |= (uint)(1 << 20);
+                         if (timer11.ClockEnabled) apb2enr |= (uint)(1 << 18);
+                         if (timer10.ClockEnabled) apb2enr |= (uint)(1 << 17);
+                         if (timer9.ClockEnabled) apb2enr |= (uint)(1 << 16);
+                         if (sysCfg.ClockEnabled) apb2enr |= (uint)(1 << 14);
+                         if (spi4.ClockEnabled) apb2enr |= (uint)(1 << 13);
+                         if (spi1.ClockEnabled) apb2enr |= (uint)(1 << 12);
+                         if (adc1.ClockEnabled) apb2enr |= (uint)(1 << 8);
+                         if (usart6.ClockEnabled) apb2enr |= (uint)(1 << 5);
+                         if (usart1.ClockEnabled) apb2enr |= (uint)(1 << 4);
+                         if (timer1.ClockEnabled) apb2enr |= (uint)(1 << 0);
+                         return apb2enr;
                      },
                      SetFunc = val =>
                      {
@@ -456,7 +456,7 @@ namespace Emulator
                 },
                 new MemoryMappedRegister
                 {
-                     GetFunc = () => { return 0; },
+                     GetFunc = () => 0,
                      SetFunc = val => { }
                 },
                 new MemoryMappedRegister
@@ -631,7 +631,7 @@ namespace Emulator
                     break;
             }
 
-            int d1 = 1;
+            int hclkDivisor = 1;
 
             // HPRE values 0 to 7 all mean no division. Only values with bit 3 set pick a divisor,
             // and the divisor set skips 32. For example, HPRE 9 gives 9 & 7 = 1, which divides by
@@ -641,37 +641,37 @@ namespace Emulator
                 switch (rcc_cfgr_hpre & 0x7)
                 {
                     case 0: //sysClk divided by 2
-                        d1 = 2;
+                        hclkDivisor = 2;
                         break;
                     case 1: //sysClk divided by 4
-                        d1 = 4;
+                        hclkDivisor = 4;
                         break;
                     case 2: //sysClk divided by 8
-                        d1 = 8;
+                        hclkDivisor = 8;
                         break;
                     case 3: //sysClk divided by 16
-                        d1 = 16;
+                        hclkDivisor = 16;
                         break;
                     case 4: //sysClk divided by 64
-                        d1 = 64;
+                        hclkDivisor = 64;
                         break;
                     case 5: //sysClk divided by 128
-                        d1 = 128;
+                        hclkDivisor = 128;
                         break;
                     case 6: //sysClk divided by 256
-                        d1 = 256;
+                        hclkDivisor = 256;
                         break;
                     case 7: //sysClk divided by 512
-                        d1 = 512;
+                        hclkDivisor = 512;
                         break;
                 }
             }
 
             // This is HCLK. It feeds the AHB peripherals: both DMA controllers and every GPIO
             // port.
-            hClkRate = sysClkRate / d1;
+            hClkRate = sysClkRate / hclkDivisor;
 
-            int d2 = 1;
+            int apb1Divisor = 1;
 
             // PPRE values 0 to 3 mean no division. Values 4 to 7 divide by 2, 4, 8 or 16. For
             // example, PPRE1 5 divides by 4, which turns a 96 MHz HCLK into a 24 MHz APB1 clock.
@@ -680,53 +680,53 @@ namespace Emulator
                 switch (rcc_cfgr_ppre1 & 0x3)
                 {
                     case 0:
-                        d2 = 2;
+                        apb1Divisor = 2;
                         break;
                     case 1:
-                        d2 = 4;
+                        apb1Divisor = 4;
                         break;
                     case 2:
-                        d2 = 8;
+                        apb1Divisor = 8;
                         break;
                     case 3:
-                        d2 = 16;
+                        apb1Divisor = 16;
                         break;
                 }
             }
 
-            int d3 = 1;
+            int apb2Divisor = 1;
 
             if (rcc_cfgr_ppre2 >= 4)
             {
                 switch (rcc_cfgr_ppre2 & 0x3)
                 {
                     case 0:
-                        d3 = 2;
+                        apb2Divisor = 2;
                         break;
                     case 1:
-                        d3 = 4;
+                        apb2Divisor = 4;
                         break;
                     case 2:
-                        d3 = 8;
+                        apb2Divisor = 8;
                         break;
                     case 3:
-                        d3 = 16;
+                        apb2Divisor = 16;
                         break;
                 }
             }
 
             // The APB1 and APB2 rates are computed separately from the same HCLK.
-            apb1PeriphClkRate = hClkRate / d2;
-            apb2PeriphClkRate = hClkRate / d3;
+            apb1PeriphClkRate = hClkRate / apb1Divisor;
+            apb2PeriphClkRate = hClkRate / apb2Divisor;
 
             // When TIMPRE is 0, timers on a divided APB bus run at twice the bus clock. For
             // example, a 24 MHz APB1 clock with a divisor of 4 gives 48 MHz timers.
             if (rcc_dckcfgr_timpre == 0)
             {
-                if (d2 == 1) apb1TimerClkRate = apb1PeriphClkRate;
+                if (apb1Divisor == 1) apb1TimerClkRate = apb1PeriphClkRate;
                 else apb1TimerClkRate = apb1PeriphClkRate * 2;
 
-                if (d3 == 1) apb2TimerClkRate = apb2PeriphClkRate;
+                if (apb2Divisor == 1) apb2TimerClkRate = apb2PeriphClkRate;
                 else apb2TimerClkRate = apb2PeriphClkRate * 2;
             }
             else
@@ -734,10 +734,10 @@ namespace Emulator
                 // When TIMPRE is 1, divisors of 1 or 2 give timers HCLK, and larger divisors
                 // multiply the bus clock by 4. For example, 24 MHz with a divisor of 4 gives
                 // 96 MHz, which equals HCLK.
-                if (d2 <= 2) apb1TimerClkRate = hClkRate;
+                if (apb1Divisor <= 2) apb1TimerClkRate = hClkRate;
                 else apb1TimerClkRate = apb1PeriphClkRate * 4;
 
-                if (d3 <= 2) apb2TimerClkRate = hClkRate;
+                if (apb2Divisor <= 2) apb2TimerClkRate = hClkRate;
                 else apb2TimerClkRate = apb2PeriphClkRate * 4;
             }
 
