@@ -296,9 +296,7 @@ namespace Emulator
 
                 // The search starts past the colon after the command name, so the first colon
                 // found is the one ending the address, and everything after it is binary data.
-                var blob = ExtractBinaryData(packet, 13);
-
-                cpu.FlashWrite(addr, blob.ToArray());
+                cpu.FlashWrite(addr, ExtractBinaryData(packet, 13));
                 
                 return "OK";
             }
@@ -338,7 +336,7 @@ namespace Emulator
             if (paramStart == 0) //some error, it means ':' was not found
                 throw new Exception("invalid packet");
 
-            var paramBytes = new List<byte>(); ;
+            var paramBytes = new List<byte>();
             bool nextEscaped = false;
             // A '}' as the last data byte sets nextEscaped and is then dropped with nothing added.
             for (int i = paramStart; i < len - 3; i++)
