@@ -26,7 +26,7 @@ namespace Emulator
         /// </summary>
         public static string FormatResponse(string response)
         {
-            return "$" + response + "#" + GdbPacket.CalculateCRC(response);
+            return "$" + response + "#" + GdbPacket.CalculateChecksum(response);
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace Emulator.Devices
         /// <summary>
         /// The checksum of a payload: the sum of its bytes modulo 256 as two hex digits.
         /// </summary>
-        public static string CalculateCRC(string str)
+        public static string CalculateChecksum(string str)
         {
             int sum = 0;
             foreach (byte b in latin1.GetBytes(str))

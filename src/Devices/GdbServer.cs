@@ -157,7 +157,7 @@ namespace Emulator.Devices
                     return;
                 try
                 {
-                    Send("%" + StopReply + "#" + GdbPacket.CalculateCRC(StopReply));
+                    Send("%" + StopReply + "#" + GdbPacket.CalculateChecksum(StopReply));
                 }
                 catch (IOException)
                 {

@@ -46,7 +46,7 @@ namespace Emulator.Tests
         /// </summary>
         string Request(string payload)
         {
-            byte[] bytes = Encoding.ASCII.GetBytes("$" + payload + "#" + GdbPacket.CalculateCRC(payload));
+            byte[] bytes = Encoding.ASCII.GetBytes("$" + payload + "#" + GdbPacket.CalculateChecksum(payload));
             stream.Write(bytes, 0, bytes.Length);
             return Receive();
         }
@@ -60,7 +60,7 @@ namespace Emulator.Tests
             for (; b != '#'; b = stream.ReadByte())
                 text.Append((char)b);
             string checksum = "" + (char)stream.ReadByte() + (char)stream.ReadByte();
-            Assert.Equal(GdbPacket.CalculateCRC(text.ToString().Substring(1)), checksum);
+            Assert.Equal(GdbPacket.CalculateChecksum(text.ToString().Substring(1)), checksum);
             return text.ToString();
         }
 
