@@ -136,10 +136,10 @@ namespace Emulator
     {
         uint cr1;
         uint cr2;
-        uint sr1_chside;
-        uint sr1_txe;
-        uint sr1_rxne;
-        uint sr1_busy;
+        uint sr_chside;
+        uint sr_txe;
+        uint sr_rxne;
+        uint sr_busy;
         uint dr;
         uint crcpoly;
         uint rxcrc;
@@ -178,13 +178,13 @@ namespace Emulator
                     } },
                 // SPI_CR2
                 new MemoryMappedRegister{GetFunc=()=>cr2,SetFunc=(uint val)=>{cr2=val;UpdateConfig();} },
-                // SPI_SR1
-                new MemoryMappedRegister{GetFunc=()=>{return (sr1_busy<<7)+(sr1_chside<<2)+(sr1_txe<<1)+ sr1_rxne;},SetFunc=(uint val)=>{ } },
-                // SPI_DR1
+                // SPI_SR
+                new MemoryMappedRegister{GetFunc=()=>{return (sr_busy<<7)+(sr_chside<<2)+(sr_txe<<1)+ sr_rxne;},SetFunc=(uint val)=>{ } },
+                // SPI_DR
                 new MemoryMappedRegister{GetFunc=()=>{
                         // Reading DR clears RXNE, the flag checked by DmaReqRx, so the read itself
                         // acknowledges the received data.
-                        sr1_rxne=0;
+                        sr_rxne=0;
                         return dr;
                     },SetFunc=(uint val)=>{
                         // Writes while neither SPI (CR1 bit 6) nor I2S mode (I2SCFGR bits 10-11
@@ -216,10 +216,10 @@ namespace Emulator
                             }
                             // The transfer finishes inside the write, so BUSY never reads as 1 and
                             // the received value is ready as soon as the store returns.
-                            sr1_txe=1;
-                            sr1_busy=0;
+                            sr_txe=1;
+                            sr_busy=0;
                             dr=resp;
-                            sr1_rxne=1;
+                            sr_rxne=1;
 
                         }
                         else if((i2scfgr&(3u<<10))==(3u<<10))//I2S enabled
@@ -238,8 +238,8 @@ namespace Emulator
                                 MasterTransmitReceive?.Invoke(this,args);
                                 i2sdatacount=0;
                             }
-                            sr1_txe=1;
-                            sr1_busy=0;
+                            sr_txe=1;
+                            sr_busy=0;
                         }
 
                      } },
@@ -277,11 +277,11 @@ namespace Emulator
         /// </summary>
         public bool DmaReqTx()
         {
-            return (cr2 & (1u << 1)) == (1u << 1) && sr1_txe == 1;
+            return (cr2 & (1u << 1)) == (1u << 1) && sr_txe == 1;
         }
         public bool DmaReqRx()
         {
-            return (cr2 & (1u << 0)) == (1u << 0) && sr1_rxne == 1;
+            return (cr2 & (1u << 0)) == (1u << 0) && sr_rxne == 1;
         }
         /// <summary>
         /// Reset also clears every pin assignment, so pins must be assigned again after each reset.
@@ -292,10 +292,10 @@ namespace Emulator
             ClockEnabled = false;
             cr1 = 0;
             cr2 = 0;
-            sr1_busy = 0;
-            sr1_chside = 0;
-            sr1_rxne = 0;
-            sr1_txe = 1;
+            sr_busy = 0;
+            sr_chside = 0;
+            sr_rxne = 0;
+            sr_txe = 1;
             crcpoly = 7;
             dr = 0;
             rxcrc = 0;
