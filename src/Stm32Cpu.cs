@@ -2001,11 +2001,11 @@ namespace Emulator
                                 i = (instruction & 0x04000000) >> 26;
                                 op = (instruction & 0x00800000) >> 23;
                                 op2 = (instruction & 0x00300000) >> 20;
-                                temp = (instruction & 0x000F0000) >> 16;
+                                uint imm4 = (instruction & 0x000F0000) >> 16;
                                 imm8 = instruction & 0xFF;
                                 // imm16 is imm4:i:imm3:imm8; imm4 1, i 0, imm3 2 and imm8 0x34
                                 // give 0x1234.
-                                imm = (temp << 12) + (i << 11) + (imm3 << 8) + imm8;
+                                imm = (imm4 << 12) + (i << 11) + (imm3 << 8) + imm8;
 								if (op == 1 && op2 == 0)
 								{
 									// MOVT
@@ -3570,18 +3570,18 @@ namespace Emulator
 						{
                             #region Load and store multiple
 							Rn = (instruction & 0xF0000) >> 16;
-							temp = instruction & 0x00800000;
+							uint increment = instruction & 0x00800000;
 							writeback = (instruction & 0x00200000) != 0;
 							// Bits 24 and 23 must differ: 01 is increment-after and 10
 							// decrement-before.
-							if ((instruction & 0x01000000) >> 1 != temp)
+							if ((instruction & 0x01000000) >> 1 != increment)
 							{
 								// Bit 13 is masked off, so SP is never transferred by these forms.
 								regSelect = instruction & 0xDFFF;
 								address = R[Rn];
 								if ((instruction & 0x00100000) != 0)
 								{
-									if (temp == 0)
+									if (increment == 0)
 									{
 										// LDMDB
 										for (int reg = 15; reg >= 0; reg--)
@@ -3612,7 +3612,7 @@ namespace Emulator
 								}
 								else
 								{
-									if (temp == 0)
+									if (increment == 0)
 									{
 										// STMDB
 										for (int reg = 15; reg >= 0; reg--)
