@@ -37,24 +37,24 @@ namespace Emulator
         {
             // Each base byte covers 32 alias bytes (8 bits, 4 bytes each). For example, alias
             // offset 0x24 maps to byte 1, bit 1.
-            uint alias = baseMemAddress + (((address - bitbandBaseAddress) >> 5));
+            uint byteAddress = baseMemAddress + (((address - bitbandBaseAddress) >> 5));
             uint bit = ((address - bitbandBaseAddress) >> 2) & 7;
-            byte val = baseMem.MemReadByte(alias);
+            byte val = baseMem.MemReadByte(byteAddress);
 
             return (uint)((val >> (int)bit) & 1);
         }
 
         public void MemWrite(uint address, uint val)
         {
-            uint alias = baseMemAddress + (((address - bitbandBaseAddress) >> 5));
+            uint byteAddress = baseMemAddress + (((address - bitbandBaseAddress) >> 5));
             uint bit = ((address - bitbandBaseAddress) >> 2) & 7;
-            byte oldval = baseMem.MemReadByte(alias);
+            byte oldval = baseMem.MemReadByte(byteAddress);
 
             // Read-modify-write of a single byte; only bit 0 of the value is stored. This is not
             // atomic against other writers of the same byte.
             oldval = (byte)((oldval & ~(1 << (int)bit)) | ((val & 1) << (int)bit));
 
-            baseMem.MemWrite(alias, oldval);
+            baseMem.MemWrite(byteAddress, oldval);
         }
 
         public void MemWrite(uint address, byte val)
